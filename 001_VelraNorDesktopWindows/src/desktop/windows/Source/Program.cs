@@ -1,0 +1,267 @@
+using VelraNor.Desktop.Core;
+using System.Globalization;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace VelraNor.Desktop.Windows;
+
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        var text = ShellText.For(CultureInfo.CurrentUICulture);
+        void ShowMessage(string message, MessageBoxIcon icon = MessageBoxIcon.None) =>
+            MessageBox.Show(message, "BeldeTo", MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1,
+                text.RightToLeft ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : 0);
+        if (args is [ "--reset-owner-password" ])
+        {
+            ResetOwnerPassword(text, ShowMessage);
+            return;
+        }
+        if (args is [ "--join-shop-again" ])
+        {
+            JoinShopAgain(text, ShowMessage);
+            return;
+        }
+        if (args is [ "--remove-pc" ])
+        {
+            RemoveAPc(text, ShowMessage);
+            return;
+        }
+        if (args is [ "--ask-to-join-again" ])
+        {
+            Environment.ExitCode = AskToJoinAgain();
+            return;
+        }
+        var sid = WindowsIdentity.GetCurrent().User ?? throw new InvalidOperationException("Missing Windows identity.");
+        using var mutex = new Mutex(false, "Global\\VelraNor.Desktop." + sid.Value);
+        var ownsShellStart = false;
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            ShellString? maintenance;
+            while ((maintenance = Maintenance()) is not null && DateTime.UtcNow < deadline)
+                Thread.Sleep(500);
+            if (maintenance is { } block)
+            {
+                ShowMessage(text[block]);
+                return;
+            }
+            try { ownsShellStart = mutex.WaitOne(0); }
+            catch (AbandonedMutexException) { ownsShellStart = true; }
+            if (!ownsShellStart)
+            {
+                ShowMessage(text[ShellString.AlreadyRunning]);
+                return;
+            }
+            var local = Path.Combine(ShellNames.AccountData, "Desktop");
+            Directory.CreateDirectory(local);
+            var localInfo = new DirectoryInfo(local);
+            if ((localInfo.Attributes & FileAttributes.ReparsePoint) != 0)
+                throw new IOException("Desktop state cannot be a link.");
+            var localSecurity = new DirectorySecurity();
+            localSecurity.SetAccessRuleProtection(true, false);
+            localSecurity.SetOwner(sid);
+            foreach (var trustee in new[] { sid, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) })
+                localSecurity.AddAccessRule(new(trustee, FileSystemRights.FullControl,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
+                    AccessControlType.Allow));
+            localInfo.SetAccessControl(localSecurity);
+            var machine = Path.Combine(ShellNames.MachineData, "desktop.json");
+            var settings = DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators);
+            if (settings is null)
+            {
+                var step = InstalledKind.WithoutServer(InstalledKind.Read(ShellNames.InstallRoot,
+                    OwnedByAdministrators));
+                if (step == NoServerStep.Untrusted)
+                {
+                    ShowMessage(text[ShellString.MachineDefaultsUntrusted], MessageBoxIcon.Error);
+                    return;
+                }
+                if (step == NoServerStep.Join)
+                {
+                    using var join = new JoinForm(text, () =>
+                        DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators) is not null);
+                    if (join.ShowDialog() != DialogResult.OK) return;
+                    settings = DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators);
+                    if (settings is null) return;
+                }
+            }
+            settings ??= DesktopSettings.Load(local);
+            bool createBusiness = false;
+            if (settings is null)
+            {
+                using var setup = new SetupForm(null);
+                if (setup.ShowDialog() != DialogResult.OK) return;
+                settings = setup.Settings; createBusiness = setup.CreateBusiness;
+                settings.Save(local);
+            }
+            Application.Run(new ShellForm(local, settings, createBusiness, ReadPcCredential,
+                () => DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators) is not null));
+        }
+        catch (Exception ex) { ShowMessage(text.Format(ShellString.Failed, ex.GetType().Name), MessageBoxIcon.Error); }
+        finally { if (ownsShellStart) mutex.ReleaseMutex(); }
+    }
+
+    static void ResetOwnerPassword(ShellText text, Action<string, MessageBoxIcon> show)
+    {
+        using (var identity = WindowsIdentity.GetCurrent())
+            if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
+            {
+                try
+                {
+                    var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath ?? "")
+                    { UseShellExecute = true, Verb = "runas" };
+                    start.ArgumentList.Add("--reset-owner-password");
+                    System.Diagnostics.Process.Start(start)?.Dispose();
+                }
+                catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { }
+                catch (Exception) { show(text[ShellString.ElevationRequired], MessageBoxIcon.Warning); }
+                return;
+            }
+        var maintenance = Maintenance();
+        if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
+        var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
+        if(!File.Exists(node))
+        {
+            show(text[ShellString.ServiceOutdated], MessageBoxIcon.Error);
+            return;
+        }
+        Application.Run(new OwnerPasswordForm(text, node));
+    }
+
+    static void Elevate(string argument, Action show)
+    {
+        try
+        {
+            var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath ?? "")
+            { UseShellExecute = true, Verb = "runas" };
+            start.ArgumentList.Add(argument);
+            System.Diagnostics.Process.Start(start)?.Dispose();
+        }
+        catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { }
+        catch (Exception) { show(); }
+    }
+
+    static bool Elevated()
+    {
+        using var identity = WindowsIdentity.GetCurrent();
+        return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+    }
+
+    static void RemoveAPc(ShellText text, Action<string, MessageBoxIcon> show)
+    {
+        if (!Elevated()) { Elevate("--remove-pc", () => show(text[ShellString.RemovePcElevationRequired], MessageBoxIcon.Warning)); return; }
+        var maintenance = Maintenance();
+        if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
+        var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
+        if (!File.Exists(node)) { show(text[ShellString.RemovePcUnavailable], MessageBoxIcon.Error); return; }
+        Application.Run(new RemovePcForm(text, node));
+    }
+
+    static void JoinShopAgain(ShellText text, Action<string, MessageBoxIcon> show)
+    {
+        if (!Elevated())
+        {
+            Elevate("--join-shop-again", () => show(text[ShellString.JoinAgainElevationRequired], MessageBoxIcon.Warning));
+            return;
+        }
+        var maintenance = Maintenance();
+        if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
+        var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
+        if (!File.Exists(node))
+        {
+            show(text[ShellString.JoinAgainFailed], MessageBoxIcon.Error);
+            return;
+        }
+        if (MessageBox.Show(text[ShellString.JoinAgainWarning], text[ShellString.JoinAgain],
+                MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2,
+                text.RightToLeft ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : 0)
+            != DialogResult.Yes)
+            return;
+        var start = new System.Diagnostics.ProcessStartInfo(node)
+        {
+            UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(node)!,
+            RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = System.Text.Encoding.UTF8
+        };
+        start.ArgumentList.Add("forget-shop");
+        string? output = null;
+        try
+        {
+            using var process = System.Diagnostics.Process.Start(start)!;
+            var read = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
+            if (process.WaitForExit(TimeSpan.FromMinutes(1)) && read.Wait(TimeSpan.FromSeconds(5)))
+                output = read.Result;
+            else
+            {
+                try { process.Kill(true); } catch (InvalidOperationException) { }
+            }
+        }
+        catch (Exception e) when (e is System.ComponentModel.Win32Exception or IOException or InvalidOperationException) { }
+        if (JoinShop.Result(output) == "FORGOTTEN")
+            show(text[ShellString.JoinAgainDone], MessageBoxIcon.Information);
+        else
+            show(text[ShellString.JoinAgainFailed], MessageBoxIcon.Error);
+    }
+
+    static int AskToJoinAgain()
+    {
+        if (!Elevated()) return 1;
+        var state = Task.Run(() => FinderClient.Send(new("JOIN_AGAIN", null))).GetAwaiter().GetResult()?.State;
+        return state is "WAITING" or "REFUSED" ? 0 : 1;
+    }
+
+    static string? ReadPcCredential()
+    {
+        var path = Path.Combine(ShellNames.MachineData, "pc", "credential.protected");
+        try
+        {
+            if (!File.Exists(path) || !OwnedByAdministrators(path)) return null;
+            return System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData
+                .Unprotect(File.ReadAllBytes(path), null, System.Security.Cryptography.DataProtectionScope.LocalMachine));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
+            System.Security.Cryptography.CryptographicException) { return null; }
+    }
+
+    static ShellString? Maintenance()
+    {
+        try
+        {
+            if (Mutex.TryOpenExisting("Global\\VelraNor.Setup", out var setup))
+            {
+                setup.Dispose();
+                return ShellString.SetupRunning;
+            }
+        }
+        catch (UnauthorizedAccessException) { return ShellString.SetupRunning; }
+        try
+        {
+            if (Mutex.TryOpenExisting("Global\\VelraNor.Update", out var update))
+                using (update)
+                {
+                    var owned = false;
+                    try { owned = update.WaitOne(0); }
+                    catch (AbandonedMutexException) { owned = true; }
+                    catch (UnauthorizedAccessException) { return ShellString.UpdateInProgress; }
+                    if (!owned) return ShellString.UpdateInProgress;
+                    update.ReleaseMutex();
+                    return null;
+                }
+        }
+        catch (UnauthorizedAccessException) { return ShellString.UpdateInProgress; }
+        return null;
+    }
+
+    static bool OwnedByAdministrators(string path)
+    {
+        var owner = new FileInfo(path).GetAccessControl(AccessControlSections.Owner).GetOwner(typeof(SecurityIdentifier))
+            as SecurityIdentifier;
+        return owner is not null && (owner.IsWellKnown(WellKnownSidType.LocalSystemSid) ||
+            owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
+    }
+}

@@ -1,0 +1,9 @@
+namespace VelraNor.Desktop.Core;
+
+public enum ForcedStep
+{
+	Wait,
+	Install,
+	Tell,
+	GiveUp,
+}

@@ -1,0 +1,8 @@
+namespace VelraNor.Desktop.Core;
+
+public enum NoServerStep
+{
+	Refuse,
+	JoinShop,
+	AskForServer,
+}

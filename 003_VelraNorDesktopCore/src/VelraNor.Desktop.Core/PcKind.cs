@@ -1,0 +1,9 @@
+namespace VelraNor.Desktop.Core;
+
+public enum PcKind
+{
+	Unknown,
+	Development,
+	Server,
+	Cashier,
+}

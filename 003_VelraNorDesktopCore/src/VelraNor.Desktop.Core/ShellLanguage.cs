@@ -1,0 +1,8 @@
+namespace VelraNor.Desktop.Core;
+
+public enum ShellLanguage
+{
+	English,
+	French,
+	Arabic,
+}

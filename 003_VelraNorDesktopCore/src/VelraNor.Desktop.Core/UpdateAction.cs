@@ -1,0 +1,8 @@
+namespace VelraNor.Desktop.Core;
+
+public enum UpdateAction
+{
+	None,
+	InstallNow,
+	CheckNow,
+}

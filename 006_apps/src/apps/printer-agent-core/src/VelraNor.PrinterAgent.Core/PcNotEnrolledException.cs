@@ -1,0 +1,5 @@
+namespace VelraNor.PrinterAgent.Core;
+
+public sealed class PcNotEnrolledException:Exception
+{
+}
