@@ -23,5 +23,5 @@ public interface ISetupPlatform
 
     string HostsFile { get; }
 
-    ToolResult Run(ProcessSpec spec, string input, TimeSpan timeout);
+    ToolResult Run(ProcessSpec spec, string? input, TimeSpan timeout);
 }

@@ -253,7 +253,7 @@ public sealed class NodeSupervisor
             return;
         }
 
-        if (result != DatabaseStart.NotAsked)
+        if (result != DatabaseStart.NotNeeded)
         {
             if (result == DatabaseStart.Started)
                 log.Write(starts == 0

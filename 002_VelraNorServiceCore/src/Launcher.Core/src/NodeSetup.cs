@@ -269,7 +269,7 @@ public sealed class NodeSetup
             var facts = platform.Inspect(data.Root);
             if (!facts.Exists)
             {
-                if (platform.Create(folder) is ToolOutcome.Succeeded)
+                if (platform.Create(folder) is FolderCreation.Created)
                 {
                     rootCreated = true;
                     return null;
@@ -344,7 +344,7 @@ public sealed class NodeSetup
             var facts = platform.Inspect(folder.Path);
             if (!facts.Exists)
             {
-                if (platform.Create(folder) is not ToolOutcome.Succeeded)
+                if (platform.Create(folder) is not FolderCreation.Created)
                 {
                     facts = platform.Inspect(folder.Path);
                 }
@@ -384,7 +384,7 @@ public sealed class NodeSetup
                 {
                     Directory.Delete(folder.Path, recursive: false);
                 }
-                if (platform.Create(folder) is ToolOutcome.Succeeded)
+                if (platform.Create(folder) is FolderCreation.Created)
                 {
                     continue;
                 }
@@ -416,7 +416,7 @@ public sealed class NodeSetup
         var superuserPassword = DatabaseSetup.NewPassword();
         var environment = ChildEnvironment.Build(platform.Environment, install.NodeRuntime, install.Windows);
         var secured = platform.Create(DataAccess.Staging(staging, platform.InstallingUser));
-        if (secured is not ToolOutcome.Succeeded)
+        if (secured is not FolderCreation.Created)
         {
             log.Write("A database setup folder with the same random name already exists. Run setup again.");
             return SetupResult.AccessFailed;
@@ -562,7 +562,7 @@ public sealed class NodeSetup
         var path = data.PrinterPairing;
         var existing = File.Exists(path) ? PrinterPairing.Secret(File.ReadAllText(path)) : null;
         var desired = PrinterPairing.Content(
-            existing ?? PrinterPairing.NewSecret(), keyPin, pins: null);
+            existing ?? PrinterPairing.NewSecret(), keyPin, pcId: null);
         if (existing is null || File.ReadAllText(path) != desired)
         {
             if (existing is null)

@@ -52,6 +52,14 @@ public sealed record DeviceCredential(string DeviceId, string Secret, string Ser
 /// <summary>An HTTP-layer failure as seen by the poll loop's giving-up rule.</summary>
 public sealed class GatewayException : Exception
 {
+    public GatewayException(int statusCode, string? code, TimeSpan? retryAfter)
+        : base($"The server answered {statusCode} {code}.")
+    {
+        StatusCode = statusCode;
+        Code = code;
+        RetryAfter = retryAfter;
+    }
+
     public int StatusCode { get; }
     public string? Code { get; }
     public TimeSpan? RetryAfter { get; }

@@ -27,7 +27,7 @@ public sealed class AgentEngine {
             var claim = await gateway.Claim(token);
             if (claim.Job is { } lease) {
                 var attempt = journal.Save(lease);
-                if (attempt.Stage == AttemptStage.Leased)
+                if (attempt.Stage == AttemptStage.Saved)
                     await Start(attempt, new LocalDeadline(clock, asked, lease.LeaseMs), token);
                 if (journal.Pending().Count == 0) return 0; // drain within the same process
             }
@@ -81,7 +81,7 @@ public sealed class AgentEngine {
         if (attempt.Stage == AttemptStage.Executing || (attempt.Stage == AttemptStage.ReceivePending && observed.ReceivedAt is not null))
             attempt = journal.Update(attempt, AttemptStage.ResultPending, PrintResult.Uncertain, observed);
         if (observed.FinishedAt is not null) { journal.Update(attempt, AttemptStage.Done, observed: observed); return; }
-        if (attempt.Stage == AttemptStage.Leased) {
+        if (attempt.Stage == AttemptStage.Saved) {
             var deadline = new LocalDeadline(clock, asked, observed.LeaseMs);
             if (observed.ReceivedAt is null && deadline.Open) { await Start(attempt, deadline, token); return; }
             if (observed.ReceivedAt is not null)

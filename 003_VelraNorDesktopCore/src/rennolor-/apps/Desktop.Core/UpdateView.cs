@@ -138,7 +138,7 @@ public static class UpdateView
             UpdateState.Failed when answered || !Quiet(status.Reason!)
                 => new UpdateBar(text.Format(ShellString.UpdateFailed, text[ReasonKey(status.Reason!)]),
                                  text[Retry(status) == UpdateAction.InstallNow
-                                          ? ShellString.RetryInstallButton : ShellString.RetryCheckButton],
+                                          ? ShellString.TryAgain : ShellString.CheckAgain],
                                  Retry(status)),
             UpdateState.Blocked => new UpdateBar(text[ShellString.UpdateBlocked], null,
                                                  UpdateAction.None),
