@@ -49,7 +49,6 @@ public static class DatabaseSetup
         CREATE ROLE {NodeNames.DatabaseRole} LOGIN PASSWORD '{verifier}';
         CREATE DATABASE {NodeNames.DatabaseName} OWNER {NodeNames.DatabaseRole} ENCODING 'UTF8';
         REVOKE ALL ON DATABASE {NodeNames.DatabaseName} FROM PUBLIC;
-        GRANT ALL ON DATABASE {NodeNames.DatabaseName} TO {NodeNames.DatabaseRole};
 
         """;
 
