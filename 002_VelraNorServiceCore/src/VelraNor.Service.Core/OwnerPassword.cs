@@ -93,9 +93,8 @@ public static class OwnerPassword
 
     private static string Word(int exitCode) => exitCode switch
     {
-        3 => ShopPcs.NotSetUp,
         4 => OwnerNotFound,
         5 => PasswordInvalid,
-        _ => ShopPcs.Failed,
+        _ => ShopPcs.Word(exitCode),
     };
 }

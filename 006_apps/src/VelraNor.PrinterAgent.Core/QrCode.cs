@@ -3,8 +3,10 @@ using QRCoder;
 namespace VelraNor.PrinterAgent.Core;
 
 /// <summary>A QR code as a Code row carries it: its modules, dark as true, row by row, quiet zone included.</summary>
-public sealed record QrCode(int Size, IReadOnlyList<bool[]> Modules)
+public sealed record QrCode(IReadOnlyList<bool[]> Modules)
 {
+    public int Size => Modules.Count;
+
     private static readonly QRCodeGenerator.ECCLevel[] Levels =
         [QRCodeGenerator.ECCLevel.L, QRCodeGenerator.ECCLevel.M, QRCodeGenerator.ECCLevel.Q, QRCodeGenerator.ECCLevel.H];
 
@@ -14,6 +16,6 @@ public sealed record QrCode(int Size, IReadOnlyList<bool[]> Modules)
     {
         using var generated = QRCodeGenerator.GenerateQrCode(data, Levels[errorCorrection]);
         var rows = generated.ModuleMatrix.Select(row => Enumerable.Range(0, row.Length).Select(index => row[index]).ToArray()).ToList();
-        return new QrCode(rows.Count, rows);
+        return new QrCode(rows);
     }
 }
