@@ -15,9 +15,14 @@ public sealed class PrinterAgentTests : IDisposable
     private static PrintLease Lease(string job = "job-1", string token = "lease-1")
     {
         var until = DateTimeOffset.UtcNow.AddMinutes(1);
-        return new PrintLease(1, job, token, until, "Front",
-            JsonDocument.Parse("""{"kind":"RECEIPT"}""").RootElement, until.AddMinutes(5), 60_000);
+        return new PrintLease(1, job, token, until, "Front", TicketTests.Payload("KITCHEN"), until.AddMinutes(5), 60_000);
     }
+
+    private static PrintLease Drawer(string payload, DateTimeOffset expires) =>
+        new(1, "job-2", "lease-2", expires.AddSeconds(-5), "Front", JsonDocument.Parse(payload).RootElement, expires, 10_000);
+
+    private static string DrawerPayload(DateTimeOffset now, DateTimeOffset expires) =>
+        $$"""{"schemaVersion":1,"kind":"DRAWER","openDrawer":true,"requestedAt":"{{now:O}}","expiresAt":"{{expires:O}}"}""";
 
     private sealed class Gateway(params PrintLease[] jobs) : IDeviceGateway
     {
@@ -48,10 +53,12 @@ public sealed class PrinterAgentTests : IDisposable
             throw new NotSupportedException();
     }
 
-    private sealed class Executor : IPrintExecutor, IPreparedPrint
+    private sealed class Printers : IQueuePlatform, IPreparedPrint
     {
         public int Printed;
-        public IPreparedPrint Prepare(PrintLease lease, LocalDeadline deadline) => this;
+        public (string Printer, IReadOnlyList<string> Lines)? Prepared;
+        public QueueInventory Enumerate() => throw new NotSupportedException();
+        public IPreparedPrint Prepare(string exactName, Ticket ticket) { Prepared = (exactName, ticket.Lines); return this; }
         public PrintResult Execute() { Printed++; return PrintResult.Spooled; }
         public void Dispose() { }
     }
@@ -60,13 +67,14 @@ public sealed class PrinterAgentTests : IDisposable
     public async Task A_claimed_job_is_received_printed_and_reported_once()
     {
         var gateway = new Gateway(Lease());
-        var executor = new Executor();
+        var printers = new Printers();
+        var executor = new PrintExecutor(printers, new DrawerQueue(() => new Port()));
         using var journal = new Journal(folder, "device-1");
 
         Assert.Equal(0, await new AgentEngine(journal, gateway, executor).Tick(CancellationToken.None));
         Assert.Equal(5_000, await new AgentEngine(journal, gateway, executor).Tick(CancellationToken.None));
 
-        Assert.Equal(1, executor.Printed);
+        Assert.Equal(1, printers.Printed);
         Assert.Equal([("lease-1", PrintResult.Spooled)], gateway.Results);
         var done = Assert.Single(journal.All());
         Assert.Equal((AttemptStage.Done, PrintResult.Spooled), (done.Stage, done.Result));
@@ -82,11 +90,11 @@ public sealed class PrinterAgentTests : IDisposable
         }
 
         var gateway = new Gateway();
-        var executor = new Executor();
+        var printers = new Printers();
         using var journal = new Journal(folder, "device-1");
-        await new AgentEngine(journal, gateway, executor).Tick(CancellationToken.None);
+        await new AgentEngine(journal, gateway, new PrintExecutor(printers, new DrawerQueue(() => new Port()))).Tick(CancellationToken.None);
 
-        Assert.Equal(0, executor.Printed);
+        Assert.Equal(0, printers.Printed);
         Assert.Equal([("lease-1", PrintResult.Uncertain)], gateway.Results);
         Assert.Empty(journal.Pending());
         // The same job is never leased into a second print while its first may have printed.
@@ -160,18 +168,36 @@ public sealed class PrinterAgentTests : IDisposable
 
         Assert.Equal(PrintResult.NotPrinted("PRINTER_OFFLINE"),
             new PreparedDrawer("Front", pulse, open, () => new Port(opens: false)).Execute());
+    }
+
+    [Fact]
+    public void The_executor_prints_tickets_on_the_lease_printer_pulses_drawers_and_refuses_what_it_cannot_do()
+    {
+        var printers = new Printers();
+        var port = new Port();
+        var executor = new PrintExecutor(printers, new DrawerQueue(() => port));
+        var open = new LocalDeadline(TimeProvider.System, TimeProvider.System.GetTimestamp(), 30_000);
+        var now = DateTimeOffset.UtcNow;
+
+        Assert.Equal(PrintResult.Spooled, executor.Prepare(Lease() with { PrinterKey = "Kitchen" }, open).Execute());
+        Assert.Equal(("Kitchen", "BON CUISINE"), (printers.Prepared!.Value.Printer, printers.Prepared.Value.Lines[0]));
+        Assert.Equal(PrintResult.Spooled, executor.Prepare(Drawer(DrawerPayload(now, now.AddSeconds(20)), now.AddSeconds(20)), open).Execute());
+        Assert.Equal(DrawerProfile.Default("Front").Pulse(), port.Sent);
+
+        var malformed = Lease() with { Payload = JsonDocument.Parse("""{"schemaVersion":1,"openDrawer":false,"kind":"RECEIPT"}""").RootElement };
+        Assert.Equal("RENDER_FAILED", Assert.Throws<PreparationException>(() => executor.Prepare(malformed, open)).Code);
         var late = new LocalDeadline(TimeProvider.System, TimeProvider.System.GetTimestamp(), 1_000);
-        Assert.Equal(PrintResult.NotPrinted("UNKNOWN"), new PreparedDrawer("Front", pulse, late, () => new Port()).Execute());
+        var stalePort = new Port();
+        Assert.Equal(PrintResult.NotPrinted("UNKNOWN"), new PrintExecutor(printers, new DrawerQueue(() => stalePort))
+            .Prepare(Drawer(DrawerPayload(now, now.AddSeconds(20)), now.AddSeconds(20)), late).Execute());
+        Assert.Null(stalePort.Sent);
     }
 
     [Fact]
     public void A_drawer_command_must_be_fresh_and_say_so()
     {
         var now = DateTimeOffset.UtcNow;
-        PrintLease Drawer(string payload, DateTimeOffset expires) =>
-            new(1, "job-2", "lease-2", expires.AddSeconds(-5), "Front", JsonDocument.Parse(payload).RootElement, expires, 10_000);
-        string Payload(DateTimeOffset expires) =>
-            $$"""{"schemaVersion":1,"kind":"DRAWER","openDrawer":true,"requestedAt":"{{now:O}}","expiresAt":"{{expires:O}}"}""";
+        string Payload(DateTimeOffset expires) => DrawerPayload(now, expires);
 
         DrawerCommand.Validate(Drawer(Payload(now.AddSeconds(20)), now.AddSeconds(20)));
         foreach (var stale in new[]

@@ -16,7 +16,7 @@ public sealed class TicketTests
           {"name": "Party tray", "quantity": 1, "unitPrice": "1000.00", "modifiers": []}]
         """;
 
-    private static JsonElement Payload(string kind, string extra = "") => JsonDocument.Parse($$$"""
+    internal static JsonElement Payload(string kind, string extra = "") => JsonDocument.Parse($$$"""
         {"schemaVersion": 1, "openDrawer": false, "kind": "{{{kind}}}", "copy": false, {{{extra}}}
          "receipt": {"schemaVersion": 1, "cashier": {"name": "Sam"},
                      "business": {"name": "Chez Nous", "phone": "0102030405"},
