@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using VelraNor.Desktop.Core;
 using VelraNor.NodeService.Core;
@@ -184,6 +186,36 @@ public sealed class DesktopCoreTests : IDisposable
         Assert.False(ShellBridge.IsInstallRequest(policy, "https://evil.example/", "install-update"));
         Assert.True(ShellBridge.IsJoinRequest(policy, "https://pos.internal:47800/", "join-again"));
         Assert.False(ShellBridge.IsJoinRequest(policy, "https://pos.internal:47800/", "install-update"));
+    }
+
+    [Fact]
+    public void The_shell_trusts_exactly_its_servers_own_self_signed_key()
+    {
+        static X509Certificate2 Certificate()
+        {
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            return new CertificateRequest("CN=pos.internal", key, HashAlgorithmName.SHA256)
+                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        }
+        using var server = Certificate();
+        using var other = Certificate();
+        var pin = KeyPin.Of(server.PublicKey.ExportSubjectPublicKeyInfo());
+
+        Assert.True(ServerKey.Allows(selfSigned: true, pin, server));
+        Assert.False(ServerKey.Allows(selfSigned: false, pin, server));
+        Assert.False(ServerKey.Allows(selfSigned: true, pin, other));
+        Assert.False(ServerKey.Matches(null, server));
+    }
+
+    [Fact]
+    public void The_relaunch_script_opens_only_the_shell_by_its_absolute_path()
+    {
+        var script = Relauncher.Script(@"C:\Program Files\Bob's Shop\app\BeldeTo.exe");
+        Assert.Contains(@"$app = 'C:\Program Files\Bob''s Shop\app\BeldeTo.exe'", script);
+        Assert.Contains(@"'Global\VelraNor.Update'", script);
+        foreach (var path in new[] { "BeldeTo.exe", @"C:\tools\Other.exe", @"C:\app\..\BeldeTo.exe", "/opt/beldeto/app/BeldeTo.exe" })
+            Assert.Throws<ArgumentException>(() => Relauncher.Script(path));
+        Assert.Equal("-EncodedCommand", Relauncher.Arguments(@"C:\app\BeldeTo.exe")[^2]);
     }
 
     [Fact]

@@ -77,8 +77,8 @@ internal sealed class RemovePcForm : Form
         };
         layout.Controls.Add(status);
 
-        remove = new Button { Text = text[ShellString.RemovePcConfirm], AutoSize = true, Enabled = false };
-        close = new Button { Text = text[ShellString.Close], AutoSize = true };
+        remove = new Button { Text = text[ShellString.RemovePcSave], AutoSize = true, Enabled = false };
+        close = new Button { Text = text[ShellString.JoinClose], AutoSize = true };
         var buttons = new FlowLayoutPanel
         {
             AutoSize = true,
@@ -109,7 +109,7 @@ internal sealed class RemovePcForm : Form
         }
         if (reply.Pcs.Count == 0)
         {
-            status.Text = text[ShellString.RemovePcAllCurrent];
+            status.Text = text[ShellString.RemovePcNone];
             pcs.Enabled = false;
             return;
         }
@@ -126,7 +126,7 @@ internal sealed class RemovePcForm : Form
             return;
         }
         var confirm = MessageBox.Show(
-            this, text.Format(ShellString.RemovePcConfirmAsk, row.Pc.Name),
+            this, text.Format(ShellString.RemovePcConfirm, row.Pc.Name),
             text[ShellString.RemovePcTitle], MessageBoxButtons.YesNo,
             MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2, Options);
         if (confirm != DialogResult.Yes)
@@ -138,7 +138,7 @@ internal sealed class RemovePcForm : Form
         remove.Enabled = false;
         pcs.Enabled = false;
         close.Enabled = false;
-        status.Text = text[ShellString.RemovePcRunning];
+        status.Text = text[ShellString.RemovePcWorking];
         var reply = RemovePc.Parse(await Task.Run(() => RunNodeService("remove-pc", row.Pc.Id)));
         busy = false;
         close.Enabled = true;

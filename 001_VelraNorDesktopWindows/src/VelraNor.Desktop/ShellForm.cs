@@ -64,14 +64,14 @@ internal sealed partial class ShellForm : Form {
         Text = "BeldeTo";
         AutoScaleMode = AutoScaleMode.Dpi;
         FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Maximized;
-        status.Text = text[ShellString.Starting];
+        status.Text = text[ShellString.Loading];
         retry.Text = text[ShellString.Retry];
         whatToDo.Text = text[ShellString.WhatToDo];
         strip.Items.AddRange([status, whatToDo, retry, updateLabel, updateAction]);
         if (text.RightToLeft) strip.RightToLeft = RightToLeft.Yes;
         updateTimer.Tick += (_, _) => RefreshUpdate();
         updateAction.Click += (_, _) => RunUpdateStep();
-        whatToDo.Click += (_, _) => Message(text[ShellString.KeyChangedNotice], MessageBoxIcon.Warning);
+        whatToDo.Click += (_, _) => Message(text[ShellString.ServerReplaced], MessageBoxIcon.Warning);
         retry.Click += async (_, _) => {
             if (!initialized || browserFailed) await Initialize(false);
             else if (pageFailed) web.CoreWebView2.Navigate(policy.Start(false).AbsoluteUri);
@@ -143,7 +143,7 @@ internal sealed partial class ShellForm : Form {
                 else if (ShellBridge.IsJoinRequest(policy, args.Source, document)) BeginInvoke(() => _ = JoinAgain());
             };
             core.NavigationStarting += (_, args) => {
-                if (!policy.AllowsNavigation(args.Uri)) { args.Cancel = true; status.Text = text[ShellString.BlockedNavigationStatus]; }
+                if (!policy.AllowsNavigation(args.Uri)) { args.Cancel = true; status.Text = text[ShellString.LinkBlocked]; }
                 else SetPcCookie(core);
             };
             core.FrameNavigationStarting += (_, args) => args.Cancel = true;
@@ -174,7 +174,7 @@ internal sealed partial class ShellForm : Form {
             core.NavigationCompleted += async (_, args) => {
                 pageFailed = !args.IsSuccess || args.HttpStatusCode is < 200 or >= 300;
                 ShowRetry(pageFailed);
-                status.Text = text[pageFailed ? ShellString.Offline : ShellString.Ready];
+                status.Text = text[pageFailed ? ShellString.PageFailed : ShellString.PageLoaded];
                 if (args.IsSuccess) await ProbeHealth();
             };
             core.ProcessFailed += (_, _) => {
@@ -182,7 +182,7 @@ internal sealed partial class ShellForm : Form {
                 pageFailed = true;
                 ShowRetry(true);
                 healthTimer.Stop();
-                status.Text = text[ShellString.BrowserFailed];
+                status.Text = text[ShellString.BrowserStopped];
             };
             initialized = true;
             pageFailed = false;
@@ -191,7 +191,7 @@ internal sealed partial class ShellForm : Form {
         } catch (Exception ex) {
             browserFailed = true;
             ShowRetry(true);
-            status.Text = text[ex is WebView2RuntimeNotFoundException ? ShellString.RuntimeMissing : ShellString.BrowserStartFailed];
+            status.Text = text[ex is WebView2RuntimeNotFoundException ? ShellString.WebViewMissing : ShellString.OpenFailed];
         } finally { initializing = false; }
     }
 
@@ -247,11 +247,11 @@ internal sealed partial class ShellForm : Form {
             using var asking = Process.Start(startInfo);
             if (asking is null) return;
             await asking.WaitForExitAsync();
-            if (asking.ExitCode != 0) { Message(text[ShellString.AskAgainRefused], MessageBoxIcon.Warning); return; }
+            if (asking.ExitCode != 0) { Message(text[ShellString.JoinAgainFailed], MessageBoxIcon.Warning); return; }
         } catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) {
             return;
         } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) {
-            Message(text[ShellString.AskAgainFailed], MessageBoxIcon.Warning);
+            Message(text[ShellString.JoinAgainNeedsAdministrator], MessageBoxIcon.Warning);
             return;
         }
         using var join = new JoinForm(text, shopKnown);
@@ -276,7 +276,7 @@ internal sealed partial class ShellForm : Form {
             var recovered = reachable == false && available;
             reachable = available;
             if (!pageFailed) {
-                status.Text = text[available ? ShellString.ServerReady : ShellString.ServerFailed];
+                status.Text = text[available ? ShellString.ServerReachable : ShellString.ServerUnavailable];
                 ShowRetry(!available);
             } else if (available && initialized && !browserFailed) web.CoreWebView2.Navigate(policy.Start(false).AbsoluteUri);
             if (recovered) recoveryNotices = RecoveryRepeats + 1;
@@ -289,7 +289,7 @@ internal sealed partial class ShellForm : Form {
             var showKeyNotice = keyProblem && !closed;
             whatToDo.Available = showKeyNotice;
             if (showKeyNotice) {
-                status.Text = text[ShellString.KeyChanged];
+                status.Text = text[ShellString.ServerReplacedShort];
                 ShowRetry(true);
             }
         } finally { probing = false; }
@@ -303,7 +303,7 @@ internal sealed partial class ShellForm : Form {
 
     private DialogResult Message(string message, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxButtons buttons = MessageBoxButtons.OK, string? caption = null)
         => MessageBox.Show(this, message, caption ?? "BeldeTo", buttons, icon, MessageBoxDefaultButton.Button1,
-            text.RightToLeft ? MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign : MessageBoxOptions.None);
+            text.RightToLeft ? MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign : 0);
 
     private void SyncStrip() {
         strip.Visible = retry.Available || updateLabel.Available;
@@ -318,11 +318,11 @@ internal sealed partial class ShellForm : Form {
         var now = DateTimeOffset.UtcNow;
         updateStatus = UpdateStatus.Read(UpdateStatus.DefaultPath);
         ForcedStep? step = forcedSince is { } since ? UpdatePrompt.Forced(updateStatus, since, now) : null;
-        var bar = UpdateView.Strip(updateStatus, text, now, step is ForcedStep.Downloading ? forcedSince : manualSince);
-        if (step is ForcedStep.Downloading && bar.Label.Length == 0)
-            bar = new UpdateBar(text[ShellString.UpdateRetryNow]);
+        var bar = UpdateView.Strip(updateStatus, text, now, step is ForcedStep.Wait ? forcedSince : manualSince);
+        if (step is ForcedStep.Wait && bar.Label.Length == 0)
+            bar = new UpdateBar(text[ShellString.UpdateChecking], null, UpdateAction.None);
         if (bar.Label.Length == 0 && notice is not null && now < noticeUntil)
-            bar = new UpdateBar(text.Format(ShellString.Updated, notice));
+            bar = new UpdateBar(text.Format(ShellString.UpdatedTo, notice), null, UpdateAction.None);
         updateLabel.Text = bar.Label;
         updateLabel.Available = bar.Label.Length > 0;
         updateAction.Text = bar.Button ?? "";
@@ -330,10 +330,10 @@ internal sealed partial class ShellForm : Form {
         updateStep = bar.Action;
         SyncStrip();
         var engaged = step is not null || now < noticeUntil || manualSince is { } m && now - m < UpdateView.ManualWindow
-            || updateStatus is { State: UpdateState.Downloaded
-                or UpdateState.Detected or UpdateState.Retrying or UpdateState.Installing };
+            || updateStatus is { State: UpdateState.Ready
+                or UpdateState.Downloading or UpdateState.Checking or UpdateState.Installing };
         updateTimer.Interval = engaged ? 5000 : 60000;
-        if (step is { } taken and not ForcedStep.Downloading) FinishForced(taken, now);
+        if (step is { } taken and not ForcedStep.Wait) FinishForced(taken, now);
         else if (step is null && channel is not null && !updateBusy && !asking) {
             var moment = DateTime.Now;
             if (UpdatePrompt.InstallQuietly(updateStatus, moment, ShellUpdates.Idle()) && nightAttempt != moment.Date) {
@@ -352,15 +352,15 @@ internal sealed partial class ShellForm : Form {
     private async Task RunUpdateStep() {
         if (closed || updateBusy || asking || forcedSince is not null) return;
         switch (updateStep) {
-            case UpdateAction.Install: await InstallNow(false, updateStatus?.Available); break;
-            case UpdateAction.Wait:
-                if (channel is null) { Message(text[ShellString.TaskMissing], MessageBoxIcon.Warning); break; }
+            case UpdateAction.InstallNow: await InstallNow(false, updateStatus?.Available); break;
+            case UpdateAction.CheckNow:
+                if (channel is null) { Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning); break; }
                 manualSince = DateTimeOffset.UtcNow;
                 RefreshUpdate();
                 if (!await ShellUpdates.RunTask("BeldeToUpdate")) {
                     manualSince = null;
                     RefreshUpdate();
-                    Message(text[ShellString.TaskMissing], MessageBoxIcon.Warning);
+                    Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning);
                 }
                 break;
         }
@@ -368,7 +368,7 @@ internal sealed partial class ShellForm : Form {
 
     private async Task InstallFromPage() {
         if (closed || updateBusy || asking || forcedSince is not null) return;
-        if (channel is null) { Message(text[ShellString.TaskMissing], MessageBoxIcon.Warning); return; }
+        if (channel is null) { Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning); return; }
         updateStatus = UpdateStatus.Read(UpdateStatus.DefaultPath);
         if (ShellBridge.AskNow(updateStatus)) await AskToInstall();
         else await ForceUpdate(ask: true);
@@ -376,28 +376,28 @@ internal sealed partial class ShellForm : Form {
 
     private async Task ForceUpdate(bool ask = false) {
         if (closed || updateBusy || asking || forcedSince is not null) return;
-        if (channel is null) { Message(text[ShellString.TaskMissing], MessageBoxIcon.Warning); return; }
+        if (channel is null) { Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning); return; }
         forcedSince = DateTimeOffset.UtcNow;
         forcedAsks = ask;
         RefreshUpdate();
         if (!await ShellUpdates.RunTask("BeldeToUpdate")) {
             forcedSince = null;
             RefreshUpdate();
-            Message(text[ShellString.TaskMissing], MessageBoxIcon.Warning);
+            Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning);
         }
     }
 
     private void FinishForced(ForcedStep step, DateTimeOffset now) {
         var since = forcedSince!.Value;
         forcedSince = null;
-        if (step is ForcedStep.Installing) {
+        if (step is ForcedStep.Install) {
             if (!forcedAsks) _ = InstallNow(false);
             else _ = AskToInstall();
             return;
         }
         if (UpdatePrompt.StillMoving(step, updateStatus, now)) return;
-        var reason = step is ForcedStep.Error ? "" : UpdateView.Bar(updateStatus, text, now, since).Label;
-        if (reason.Length == 0) reason = text.Format(ShellString.UpdateUnreachable,
+        var reason = step is ForcedStep.GiveUp ? "" : UpdateView.Bar(updateStatus, text, now, since).Label;
+        if (reason.Length == 0) reason = text.Format(ShellString.UpdateFailed,
             text[UpdateView.ReasonKey(updateStatus?.Reason)]);
         asking = true;
         try { Message($"{reason}\n\n{text.Format(ShellString.UpdateStillOlder, installedVersion)}", MessageBoxIcon.Information); }
@@ -409,7 +409,7 @@ internal sealed partial class ShellForm : Form {
         asking = true;
         try {
             snoozedUntil = DateTimeOffset.UtcNow + UpdatePrompt.Snooze;
-            if (Message(text.Format(ShellString.UpdateAsk, version), MessageBoxIcon.Question, MessageBoxButtons.YesNo, text[ShellString.Updates]) == DialogResult.Yes)
+            if (Message(text.Format(ShellString.ConfirmInstall, version), MessageBoxIcon.Question, MessageBoxButtons.YesNo, text[ShellString.ConfirmInstallTitle]) == DialogResult.Yes)
                 await InstallNow(false, version);
         } finally { asking = false; }
     }
@@ -443,7 +443,7 @@ internal sealed partial class ShellForm : Form {
                 using var dialog = new SaveFileDialog {
                     FileName = name,
                     DefaultExt = Path.GetExtension(name).TrimStart('.'),
-                    Filter = text[ShellString.BackupFiles] + "|*" + Path.GetExtension(name),
+                    Filter = text[ShellString.ExportFilter] + "|*" + Path.GetExtension(name),
                     AddExtension = true,
                     OverwritePrompt = true
                 };

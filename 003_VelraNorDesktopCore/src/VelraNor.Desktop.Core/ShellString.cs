@@ -145,4 +145,5 @@ public enum ShellString
 	RemovePcNeedsAdministrator,
 	RemovePcFailed,
 	InstallUnclear,
+	UpdateStillOlder,
 }

@@ -10,7 +10,7 @@ const devices = require('./devices');
 
 const pages = {
   '/': ['BeldeTo', 'Welcome to your shop.'],
-  '/login': ['Sign in', 'Sign in to your shop with your username and password.'],
+  '/login': ['Sign in', 'Sign in to your shop with your username and password. <a href="/owner/orders">Orders</a>'],
   '/setup': ['Create your business', 'Name your business and choose the owner\'s username and password.'],
   '/owner': ['Owner', 'Your shop today.'],
   '/owner/orders': ['Orders', 'Every order of the shop. <a href="/api/v1/exports/orders.csv">Export orders (CSV)</a>'],

@@ -59,9 +59,9 @@ sealed class JoinForm : Form
         });
         layout.Controls.Add(message);
         layout.Controls.Add(shops);
-        choose.Text = text[ShellString.JoinChoose];
+        choose.Text = text[ShellString.JoinThisShop];
         askAgain.Text = text[ShellString.JoinAskAgain];
-        decline.Text = text[ShellString.JoinDecline];
+        decline.Text = text[ShellString.JoinNotThisShop];
         close.Text = text[ShellString.JoinClose];
         var buttons = new FlowLayoutPanel
         {
@@ -116,12 +116,12 @@ sealed class JoinForm : Form
             Close();
             return;
         }
-        var subject = status?.Shop is { Length: > 0 } name ? name : text[ShellString.JoinUnknown];
-        var label = view.Message is ShellString.JoinOffer or ShellString.JoinDenied or ShellString.JoinNetworkDeclined
+        var subject = status?.Shop is { Length: > 0 } name ? name : text[ShellString.JoinYourShop];
+        var label = view.Message is ShellString.JoinWaiting or ShellString.JoinRefused or ShellString.JoinBusy
             ? text.Format(view.Message, subject)
             : text[view.Message];
         if (view.CanDecline && status?.Here is { Length: > 0 } current)
-            label += "\n\n" + text.Format(ShellString.JoinCurrent, current);
+            label += "\n\n" + text.Format(ShellString.JoinSeenAt, current);
         if (label != message.Text) message.Text = label;
         shops.Visible = choose.Visible = view.ShowShops;
         askAgain.Visible = view.CanAskAgain;

@@ -25,7 +25,7 @@ internal sealed class OwnerPasswordForm : Form
     {
         this.text = text;
         this.nodeService = nodeService;
-        Text = text[ShellString.OwnerResetTitle];
+        Text = text[ShellString.ResetOwnerTitle];
         StartPosition = FormStartPosition.CenterScreen;
         Font = new Font("Segoe UI", 11);
         AutoScaleMode = AutoScaleMode.Dpi;
@@ -50,26 +50,26 @@ internal sealed class OwnerPasswordForm : Form
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 520));
         layout.Controls.Add(new Label
         {
-            Text = text[ShellString.OwnerResetTitle],
+            Text = text[ShellString.ResetOwnerTitle],
             AutoSize = true,
             Font = new Font(Font.FontFamily, 14, FontStyle.Bold)
         });
         layout.Controls.Add(new Label
         {
-            Text = text[ShellString.OwnerResetText],
+            Text = text[ShellString.ResetOwnerIntro],
             AutoSize = true,
             MaximumSize = new Size(520, 0),
             Margin = new Padding(0, 8, 0, 0)
         });
-        layout.Controls.Add(MakeLabel(ShellString.OwnerResetOwner));
+        layout.Controls.Add(MakeLabel(ShellString.ResetOwnerWho));
         layout.Controls.Add(owner);
-        layout.Controls.Add(MakeLabel(ShellString.OwnerResetPassword));
+        layout.Controls.Add(MakeLabel(ShellString.ResetOwnerPassword));
         layout.Controls.Add(password);
-        layout.Controls.Add(MakeLabel(ShellString.OwnerResetConfirm));
+        layout.Controls.Add(MakeLabel(ShellString.ResetOwnerConfirm));
         layout.Controls.Add(confirm);
         layout.Controls.Add(status);
-        save.Text = text[ShellString.OwnerResetSave];
-        cancel.Text = text[ShellString.Close];
+        save.Text = text[ShellString.ResetOwnerSave];
+        cancel.Text = text[ShellString.Cancel];
         var actions = new FlowLayoutPanel
         {
             AutoSize = true,
@@ -95,7 +95,7 @@ internal sealed class OwnerPasswordForm : Form
                 args.Cancel = true;
             }
             else if (!done && (password.TextLength > 0 || confirm.TextLength > 0) &&
-                     Ask(text[ShellString.BackupDiscard]) != DialogResult.Yes)
+                     Ask(text[ShellString.ResetOwnerDiscard]) != DialogResult.Yes)
             {
                 args.Cancel = true;
             }
@@ -110,7 +110,7 @@ internal sealed class OwnerPasswordForm : Form
 
     private async Task LoadOwners()
     {
-        status.Text = text[ShellString.OwnerResetLoading];
+        status.Text = text[ShellString.ResetOwnerLoading];
         string? raw = await Task.Run(() => RunNodeService("owners", ""));
         var listed = OwnerReset.Parse(raw);
         if (listed.Result != "OK")
@@ -120,7 +120,7 @@ internal sealed class OwnerPasswordForm : Form
         }
         if (listed.Owners.Count == 0)
         {
-            status.Text = text[ShellString.OwnerResetNoOwners];
+            status.Text = text[ShellString.ResetOwnerNoOwners];
             return;
         }
 
@@ -160,7 +160,7 @@ internal sealed class OwnerPasswordForm : Form
         busy = true;
         save.Enabled = false;
         password.Enabled = confirm.Enabled = owner.Enabled = cancel.Enabled = false;
-        status.Text = text[ShellString.OwnerResetSaving];
+        status.Text = text[ShellString.ResetOwnerSaving];
         string request = OwnerReset.Request(chosen.Username, password.Text);
         OwnerResetReply result = OwnerReset.Parse(await Task.Run(() =>
             RunNodeService("owner-password", request)));
@@ -171,8 +171,8 @@ internal sealed class OwnerPasswordForm : Form
         if (result.Result == "PASSWORD_SET")
         {
             done = true;
-            var saved = text.Format(ShellString.OwnerResetDone, chosen.Label);
-            _ = MessageBox.Show(this, saved, text[ShellString.OwnerResetTitle],
+            var saved = text.Format(ShellString.ResetOwnerDone, chosen.Label);
+            _ = MessageBox.Show(this, saved, text[ShellString.ResetOwnerTitle],
                 MessageBoxButtons.OK, MessageBoxIcon.Information,
                 MessageBoxDefaultButton.Button1, Options);
             Close();
@@ -227,7 +227,7 @@ internal sealed class OwnerPasswordForm : Form
 
     private DialogResult Ask(string question)
     {
-        return MessageBox.Show(this, question, text[ShellString.OwnerResetTitle],
+        return MessageBox.Show(this, question, text[ShellString.ResetOwnerTitle],
             MessageBoxButtons.YesNo, MessageBoxIcon.Question,
             MessageBoxDefaultButton.Button2, Options);
     }

@@ -144,6 +144,8 @@ public sealed class ShellText
 
         // The build is for one kind of PC. A copy whose record names no PC at all says so.
         [ShellString.InstallUnclear] = English("This BeldeTo install cannot show what kind of PC this is, so it did not open. Contact support."),
+        // Said after a forced check that did not bring the update.
+        [ShellString.UpdateStillOlder] = English("This PC still runs version {0}."),
 
         // Joining a shop. A cashier PC finds the server PC on this network on its own; whoever
         // keeps the till presses Allow on the server PC, and until then nothing else opens.

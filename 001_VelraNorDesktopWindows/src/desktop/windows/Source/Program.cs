@@ -35,8 +35,11 @@ static class Program
             Environment.ExitCode = AskToJoinAgain();
             return;
         }
-        var sid = WindowsIdentity.GetCurrent().User ?? throw new InvalidOperationException("Missing Windows identity.");
-        using var mutex = new Mutex(false, "Global\\VelraNor.Desktop." + sid.Value);
+        // Mono elsewhere has no Windows account SID and no ACLs: the shell lock is per user name, and the desktop
+        // state keeps the access of the account's own home folder.
+        var windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+        var sid = windows ? WindowsIdentity.GetCurrent().User ?? throw new InvalidOperationException("Missing Windows identity.") : null;
+        using var mutex = new Mutex(false, "Global\\VelraNor.Desktop." + (sid?.Value ?? Environment.UserName));
         var ownsShellStart = false;
         try
         {
@@ -53,7 +56,7 @@ static class Program
             catch (AbandonedMutexException) { ownsShellStart = true; }
             if (!ownsShellStart)
             {
-                ShowMessage(text[ShellString.AlreadyRunning]);
+                ShowMessage(text[ShellString.AppAlreadyRunning]);
                 return;
             }
             var local = Path.Combine(ShellNames.AccountData, "Desktop");
@@ -61,26 +64,29 @@ static class Program
             var localInfo = new DirectoryInfo(local);
             if ((localInfo.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Desktop state cannot be a link.");
-            var localSecurity = new DirectorySecurity();
-            localSecurity.SetAccessRuleProtection(true, false);
-            localSecurity.SetOwner(sid);
-            foreach (var trustee in new[] { sid, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) })
-                localSecurity.AddAccessRule(new(trustee, FileSystemRights.FullControl,
-                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
-                    AccessControlType.Allow));
-            localInfo.SetAccessControl(localSecurity);
+            if (sid is not null)
+            {
+                var localSecurity = new DirectorySecurity();
+                localSecurity.SetAccessRuleProtection(true, false);
+                localSecurity.SetOwner(sid);
+                foreach (var trustee in new[] { sid, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null) })
+                    localSecurity.AddAccessRule(new(trustee, FileSystemRights.FullControl,
+                        InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
+                        AccessControlType.Allow));
+                localInfo.SetAccessControl(localSecurity);
+            }
             var machine = Path.Combine(ShellNames.MachineData, "desktop.json");
             var settings = DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators);
             if (settings is null)
             {
                 var step = InstalledKind.WithoutServer(InstalledKind.Read(ShellNames.InstallRoot,
                     OwnedByAdministrators));
-                if (step == NoServerStep.Untrusted)
+                if (step == NoServerStep.Refuse)
                 {
-                    ShowMessage(text[ShellString.MachineDefaultsUntrusted], MessageBoxIcon.Error);
+                    ShowMessage(text[ShellString.InstallUnclear], MessageBoxIcon.Error);
                     return;
                 }
-                if (step == NoServerStep.Join)
+                if (step == NoServerStep.JoinShop)
                 {
                     using var join = new JoinForm(text, () =>
                         DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators) is not null);
@@ -101,7 +107,7 @@ static class Program
             Application.Run(new ShellForm(local, settings, createBusiness, ReadPcCredential,
                 () => DesktopSettings.LoadMachineDefaults(machine, OwnedByAdministrators) is not null));
         }
-        catch (Exception ex) { ShowMessage(text.Format(ShellString.Failed, ex.GetType().Name), MessageBoxIcon.Error); }
+        catch (Exception ex) { ShowMessage(text.Format(ShellString.AppStartFailed, ex.GetType().Name), MessageBoxIcon.Error); }
         finally { if (ownsShellStart) mutex.ReleaseMutex(); }
     }
 
@@ -118,7 +124,7 @@ static class Program
                     System.Diagnostics.Process.Start(start)?.Dispose();
                 }
                 catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { }
-                catch (Exception) { show(text[ShellString.ElevationRequired], MessageBoxIcon.Warning); }
+                catch (Exception) { show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning); }
                 return;
             }
         var maintenance = Maintenance();
@@ -126,7 +132,7 @@ static class Program
         var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
         if(!File.Exists(node))
         {
-            show(text[ShellString.ServiceOutdated], MessageBoxIcon.Error);
+            show(text[ShellString.ResetOwnerFailed], MessageBoxIcon.Error);
             return;
         }
         Application.Run(new OwnerPasswordForm(text, node));
@@ -153,11 +159,11 @@ static class Program
 
     static void RemoveAPc(ShellText text, Action<string, MessageBoxIcon> show)
     {
-        if (!Elevated()) { Elevate("--remove-pc", () => show(text[ShellString.RemovePcElevationRequired], MessageBoxIcon.Warning)); return; }
+        if (!Elevated()) { Elevate("--remove-pc", () => show(text[ShellString.RemovePcNeedsAdministrator], MessageBoxIcon.Warning)); return; }
         var maintenance = Maintenance();
         if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
         var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
-        if (!File.Exists(node)) { show(text[ShellString.RemovePcUnavailable], MessageBoxIcon.Error); return; }
+        if (!File.Exists(node)) { show(text[ShellString.RemovePcFailed], MessageBoxIcon.Error); return; }
         Application.Run(new RemovePcForm(text, node));
     }
 
@@ -165,7 +171,7 @@ static class Program
     {
         if (!Elevated())
         {
-            Elevate("--join-shop-again", () => show(text[ShellString.JoinAgainElevationRequired], MessageBoxIcon.Warning));
+            Elevate("--join-shop-again", () => show(text[ShellString.JoinAgainNeedsAdministrator], MessageBoxIcon.Warning));
             return;
         }
         var maintenance = Maintenance();
@@ -176,7 +182,7 @@ static class Program
             show(text[ShellString.JoinAgainFailed], MessageBoxIcon.Error);
             return;
         }
-        if (MessageBox.Show(text[ShellString.JoinAgainWarning], text[ShellString.JoinAgain],
+        if (MessageBox.Show(text[ShellString.JoinAgainConfirm], text[ShellString.JoinAgainTitle],
                 MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2,
                 text.RightToLeft ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : 0)
             != DialogResult.Yes)
@@ -235,10 +241,10 @@ static class Program
             if (Mutex.TryOpenExisting("Global\\VelraNor.Setup", out var setup))
             {
                 setup.Dispose();
-                return ShellString.SetupRunning;
+                return ShellString.AppSetupRunning;
             }
         }
-        catch (UnauthorizedAccessException) { return ShellString.SetupRunning; }
+        catch (UnauthorizedAccessException) { return ShellString.AppSetupRunning; }
         try
         {
             if (Mutex.TryOpenExisting("Global\\VelraNor.Update", out var update))
@@ -247,18 +253,24 @@ static class Program
                     var owned = false;
                     try { owned = update.WaitOne(0); }
                     catch (AbandonedMutexException) { owned = true; }
-                    catch (UnauthorizedAccessException) { return ShellString.UpdateInProgress; }
-                    if (!owned) return ShellString.UpdateInProgress;
+                    catch (UnauthorizedAccessException) { return ShellString.AppUpdating; }
+                    if (!owned) return ShellString.AppUpdating;
                     update.ReleaseMutex();
                     return null;
                 }
         }
-        catch (UnauthorizedAccessException) { return ShellString.UpdateInProgress; }
+        catch (UnauthorizedAccessException) { return ShellString.AppUpdating; }
         return null;
     }
 
     static bool OwnedByAdministrators(string path)
     {
+        // Elsewhere only root stands for the administrators; without Mono's POSIX library the check fails closed.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+        {
+            var unixFile = Type.GetType("Mono.Unix.UnixFileInfo, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            return unixFile is not null && Equals(unixFile.GetProperty("OwnerUserId")!.GetValue(Activator.CreateInstance(unixFile, path)), 0L);
+        }
         var owner = new FileInfo(path).GetAccessControl(AccessControlSections.Owner).GetOwner(typeof(SecurityIdentifier))
             as SecurityIdentifier;
         return owner is not null && (owner.IsWellKnown(WellKnownSidType.LocalSystemSid) ||
