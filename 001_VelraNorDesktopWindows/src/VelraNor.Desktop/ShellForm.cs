@@ -241,7 +241,7 @@ internal sealed partial class ShellForm : Form {
 
     private async Task JoinAgain() {
         if (closed || !initialized) return;
-        var startInfo = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = true, Verb = "runas" };
+        var startInfo = new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" };
         startInfo.ArgumentList.Add("--ask-to-join-again");
         try {
             using var asking = Process.Start(startInfo);

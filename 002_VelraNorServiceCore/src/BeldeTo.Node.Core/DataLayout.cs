@@ -28,6 +28,9 @@ public sealed record DataLayout(string Root)
 
     public string NodeEnv => Path.Combine(NodeSettings, "node.env");
 
+    /// <summary>The state the service last recorded (NodeState), which <c>health</c> reads.</summary>
+    public string NodeStateFile => Path.Combine(NodeSettings, "state.txt");
+
     public string Tls => Path.Combine(NodeSettings, "tls");
 
     public string TlsKey => Path.Combine(Tls, "node-key.pem");

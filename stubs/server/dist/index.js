@@ -1,18 +1,22 @@
 // Stand-in for the shop server (a Node.js program in the real product). It answers only what BeldeTo's own code
-// calls: the app's documents (tiny pages), /health, one export, and the printer device API. HTTPS with
+// calls: the app's documents (tiny pages), /health, one export, the printer device API, and a PC's join (join.js,
+// which also answers the finder once there is a key). HTTPS with
 // TLS_KEY_FILE and TLS_CERT_FILE, else HTTP; on HOST (127.0.0.1) and PORT (NodeNames.ApiPort, 47800).
 'use strict';
 const http = require('node:http');
 const https = require('node:https');
 const fs = require('node:fs');
 const store = require('./store');
+const crypto = require('node:crypto');
 const devices = require('./devices');
+const join = require('./join');
 
 const pages = {
   '/': ['BeldeTo', 'Welcome to your shop.'],
-  '/login': ['Sign in', 'Sign in to your shop with your username and password. <a href="/owner/orders">Orders</a>'],
+  '/login': ['Sign in', 'Sign in to your shop with your username and password. <a href="/owner/orders">Orders</a> <a href="/owner/settings">Settings</a>'],
   '/setup': ['Create your business', 'Name your business and choose the owner\'s username and password.'],
   '/owner': ['Owner', 'Your shop today.'],
+  '/owner/settings': ['Settings', 'This PC and its updates. <a data-message="join-again">Join a shop again</a> <a data-message="install-update">Install the update</a>'],
   '/owner/orders': ['Orders', 'Every order of the shop. <a href="/api/v1/exports/orders.csv">Export orders (CSV)</a>'],
 };
 
@@ -48,6 +52,8 @@ async function route(request, response) {
   if (path === '/health') return send(response, 200, { status: 'ok' });
   if (path.startsWith('/api/v1/devices/'))
     return send(response, 200, devices.handle(request.method, path.slice('/api/v1/devices/'.length), request.headers, body));
+  const joined = join.handle(request.method, path, body, request.socket.remoteAddress.replace(/^::ffff:/, ''), keyPin);
+  if (joined !== undefined) return send(response, 200, joined);
   if (path === '/dev/jobs' && request.method === 'POST') return send(response, 201, devices.queue(body));
   if (path === '/dev/jobs') return send(response, 200, store.read().jobs.map(({ id, printerKey, status, attempts }) =>
     ({ id, printerKey, status, outcome: attempts.at(-1)?.outcome ?? null, code: attempts.at(-1)?.code ?? null })));
@@ -68,7 +74,11 @@ function serve(request, response) {
 
 const tls = process.env.TLS_KEY_FILE && process.env.TLS_CERT_FILE
   ? { key: fs.readFileSync(process.env.TLS_KEY_FILE), cert: fs.readFileSync(process.env.TLS_CERT_FILE) } : null;
+// The pin of the served key: the base64 SHA-256 of its SubjectPublicKeyInfo, as the PCs pin it.
+const keyPin = tls && crypto.createHash('sha256')
+  .update(new crypto.X509Certificate(tls.cert).publicKey.export({ type: 'spki', format: 'der' })).digest('base64');
 const server = tls ? https.createServer(tls, serve) : http.createServer(serve);
 const port = Number(process.env.PORT || 47800);
 const host = process.env.HOST || '127.0.0.1';
 server.listen(port, host, () => console.log(`Shop server stand-in on ${tls ? 'https' : 'http'}://${host}:${port}/ (store ${store.file})`));
+if (keyPin) join.answerFinder(Number(process.env.FINDER_PORT || 47802), keyPin);

@@ -9,7 +9,7 @@ const file = process.env.SHOP_STORE || path.join(__dirname, '..', 'shop.json');
 
 function read() {
   const data = fs.existsSync(file) ? JSON.parse(fs.readFileSync(file, 'utf8')) : {};
-  return { devices: [], jobs: [], pcs: [], owners: [], ...data };
+  return { shop: null, owners: [], pcs: [], joins: [], devices: [], jobs: [], migrations: [], ...data };
 }
 
 function write(data) {
@@ -30,4 +30,18 @@ const secret = () => crypto.randomBytes(32).toString('base64url');
 const hash = (value) => crypto.createHash('sha256').update(value).digest('base64url');
 const hmac = (key, message) => crypto.createHmac('sha256', key).update(message).digest('base64url');
 
-module.exports = { file, read, write, change, secret, hash, hmac };
+// An owner's password as the server checks it: scrypt with a salt of its own.
+function passwordHash(password, salt = crypto.randomBytes(16).toString('base64url')) {
+  return salt + '$' + crypto.scryptSync(password, salt, 32).toString('base64url');
+}
+
+function passwordMatches(password, stored) {
+  const expected = passwordHash(password, stored.split('$')[0]);
+  return expected.length === stored.length && crypto.timingSafeEqual(Buffer.from(expected), Buffer.from(stored));
+}
+
+// What the owner may choose: at least four characters and at most 72 UTF-8 bytes, on one line.
+const passwordAllowed = (password) => typeof password === 'string' && [...password].length >= 4
+  && Buffer.byteLength(password) <= 72 && !/[\r\n]/.test(password);
+
+module.exports = { file, read, write, change, secret, hash, hmac, passwordHash, passwordMatches, passwordAllowed };

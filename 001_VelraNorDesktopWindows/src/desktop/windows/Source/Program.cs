@@ -118,7 +118,7 @@ static class Program
             {
                 try
                 {
-                    var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath ?? "")
+                    var start = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath)
                     { UseShellExecute = true, Verb = "runas" };
                     start.ArgumentList.Add("--reset-owner-password");
                     System.Diagnostics.Process.Start(start)?.Dispose();
@@ -142,7 +142,7 @@ static class Program
     {
         try
         {
-            var start = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath ?? "")
+            var start = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath)
             { UseShellExecute = true, Verb = "runas" };
             start.ArgumentList.Add(argument);
             System.Diagnostics.Process.Start(start)?.Dispose();

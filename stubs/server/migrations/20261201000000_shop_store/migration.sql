@@ -1,0 +1,2 @@
+-- The server stand-in's whole store: one JSON document.
+CREATE TABLE shop_store (id integer PRIMARY KEY, data jsonb NOT NULL);
