@@ -49,11 +49,7 @@ public static class Health
         try
         {
             var pin = KeyPin.OfPrivateKey(await File.ReadAllTextAsync(data.TlsKey));
-            var handler = new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false };
-            handler.SslOptions.RemoteCertificateValidationCallback = (_, certificate, _, _) =>
-                certificate is System.Security.Cryptography.X509Certificates.X509Certificate2 shown
-                && KeyPin.Of(shown.PublicKey.ExportSubjectPublicKeyInfo()) == pin;
-            using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
+            using var client = new HttpClient(PinnedServerLink.Handler(pin)) { Timeout = TimeSpan.FromSeconds(5) };
             var health = await client.GetFromJsonAsync<JsonElement>(NodeNames.LoopbackOrigin + "/health");
             return health.TryGetProperty("status", out var status) && status.GetString() == "ok";
         }

@@ -13,9 +13,7 @@ namespace VelraNor.NodeService.Core;
 /// </summary>
 public sealed class LocalPlatform : IEnrollmentPlatform
 {
-    private readonly bool windows = OperatingSystem.IsWindows();
-
-    public string HostsFile => windows ? Core.HostsFile.WindowsPath : "/etc/hosts";
+    public string HostsFile => OperatingSystem.IsWindows() ? Core.HostsFile.WindowsPath : "/etc/hosts";
 
     public byte[] Protect(byte[] data) =>
         OperatingSystem.IsWindows() ? ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine) : data;
@@ -51,7 +49,7 @@ public sealed class LocalPlatform : IEnrollmentPlatform
     // Elsewhere a name is looked up in the hosts file every time, so there is nothing to flush.
     public void NameChanged()
     {
-        if (windows)
+        if (OperatingSystem.IsWindows())
         {
             DnsFlushResolverCache();
         }

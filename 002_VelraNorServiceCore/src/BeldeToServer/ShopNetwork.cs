@@ -92,14 +92,20 @@ public sealed class PinnedServerLink : IServerLink
 
     public async Task<JoinReply> Ask(IPAddress address, string pin, string body, CancellationToken token)
     {
-        var handler = new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false, ConnectTimeout = Limit };
-        handler.SslOptions.RemoteCertificateValidationCallback = (_, certificate, _, _) =>
-            certificate is X509Certificate2 shown && Pin(shown) == pin;
-        using var client = new HttpClient(handler) { Timeout = Limit, MaxResponseContentBufferSize = 64 * 1024 };
+        using var client = new HttpClient(Handler(pin)) { Timeout = Limit, MaxResponseContentBufferSize = 64 * 1024 };
         var join = new UriBuilder("https", address.ToString(), NodeNames.ApiPort, "/api/v1/pcs/join").Uri;
         using var response = await client.PostAsync(join, new StringContent(body, Encoding.UTF8, "application/json"), token);
         var text = await response.Content.ReadAsStringAsync(token);
         return new JoinReply((int)response.StatusCode, ErrorCode(text), text);
+    }
+
+    // A handler that follows no redirect, keeps no cookie and trusts exactly the pinned key.
+    public static SocketsHttpHandler Handler(string pin)
+    {
+        var handler = new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false, ConnectTimeout = Limit };
+        handler.SslOptions.RemoteCertificateValidationCallback = (_, certificate, _, _) =>
+            certificate is X509Certificate2 shown && Pin(shown) == pin;
+        return handler;
     }
 
     private static string Pin(X509Certificate2 certificate) => KeyPin.Of(certificate.PublicKey.ExportSubjectPublicKeyInfo());

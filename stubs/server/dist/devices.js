@@ -13,10 +13,6 @@ class Refusal extends Error {
   constructor(status, code) { super(code); this.status = status; this.code = code; }
 }
 
-function same(a, b) {
-  return a.length === b.length && crypto.timingSafeEqual(Buffer.from(a), Buffer.from(b));
-}
-
 // The pairing secret a proof is checked with: the server PC's own pairing file, or a joined PC's agent secret.
 function pairingSecret(data, pcId) {
   if (pcId === undefined) {
@@ -37,7 +33,7 @@ function pair(body) {
       || !Number.isSafeInteger(issuedAt) || typeof proof !== 'string') throw new Refusal(400, 'INVALID_REQUEST');
     if (Math.abs(Date.now() - issuedAt) > 5 * 60_000) throw new Refusal(403, 'PAIRING_EXPIRED');
     const secret = pairingSecret(data, pcId);
-    if (!same(proof, store.hmac(secret, `velranor-local-pair-v1\n${credential}\n${issuedAt}\n${name}`)))
+    if (!store.same(proof, store.hmac(secret, `velranor-local-pair-v1\n${credential}\n${issuedAt}\n${name}`)))
       throw new Refusal(403, 'PAIRING_REFUSED');
     let device = data.devices.find((entry) => entry.secretHash === store.hash(credential));
     const replayed = device !== undefined;
@@ -55,7 +51,7 @@ function pair(body) {
 function device(data, headers) {
   const match = /^Bearer ([A-Za-z0-9_-]{1,100})\.([A-Za-z0-9_-]{43})$/.exec(headers.authorization ?? '');
   const found = match && data.devices.find((entry) => entry.id === match[1]);
-  if (!found || !same(found.secretHash, store.hash(match[2]))) throw new Refusal(401, 'UNAUTHENTICATED');
+  if (!found || !store.same(found.secretHash, store.hash(match[2]))) throw new Refusal(401, 'UNAUTHENTICATED');
   if (headers['x-velranor-protocol'] !== '1') throw new Refusal(426, 'PROTOCOL_UNSUPPORTED');
   return found;
 }

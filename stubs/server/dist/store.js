@@ -29,6 +29,8 @@ function change(action) {
 const secret = () => crypto.randomBytes(32).toString('base64url');
 const hash = (value) => crypto.createHash('sha256').update(value).digest('base64url');
 const hmac = (key, message) => crypto.createHmac('sha256', key).update(message).digest('base64url');
+// Two texts compared in constant time.
+const same = (a, b) => a.length === b.length && crypto.timingSafeEqual(Buffer.from(a), Buffer.from(b));
 
 // An owner's password as the server checks it: scrypt with a salt of its own.
 function passwordHash(password, salt = crypto.randomBytes(16).toString('base64url')) {
@@ -36,12 +38,11 @@ function passwordHash(password, salt = crypto.randomBytes(16).toString('base64ur
 }
 
 function passwordMatches(password, stored) {
-  const expected = passwordHash(password, stored.split('$')[0]);
-  return expected.length === stored.length && crypto.timingSafeEqual(Buffer.from(expected), Buffer.from(stored));
+  return same(passwordHash(password, stored.split('$')[0]), stored);
 }
 
 // What the owner may choose: at least four characters and at most 72 UTF-8 bytes, on one line.
 const passwordAllowed = (password) => typeof password === 'string' && [...password].length >= 4
   && Buffer.byteLength(password) <= 72 && !/[\r\n]/.test(password);
 
-module.exports = { file, read, write, change, secret, hash, hmac, passwordHash, passwordMatches, passwordAllowed };
+module.exports = { file, read, write, change, secret, hash, hmac, same, passwordHash, passwordMatches, passwordAllowed };
