@@ -17,7 +17,8 @@ internal sealed class TestPlatform(string hosts) : IEnrollmentPlatform
 
 internal sealed class TestLog : ILog
 {
-    public void Write(string message) { }
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new();
+    public void Write(string message) => Lines.Enqueue(message);
 }
 
 // The node service's commands as BeldeToServer runs them, with the server stand-in's admin entry as the server.

@@ -9,6 +9,10 @@ public sealed record DataLayout(string Root)
 {
     public string Logs => Path.Combine(Root, "logs");
 
+    /// <summary>The state the service last recorded (NodeState), which <c>health</c> reads; in the logs folder, which
+    /// the service writes.</summary>
+    public string NodeStateFile => Path.Combine(Logs, "node-state.txt");
+
     public string Media => Path.Combine(Root, "media");
 
     public string Backups => Path.Combine(Root, "backups");
@@ -28,8 +32,6 @@ public sealed record DataLayout(string Root)
 
     public string NodeEnv => Path.Combine(NodeSettings, "node.env");
 
-    /// <summary>The state the service last recorded (NodeState), which <c>health</c> reads.</summary>
-    public string NodeStateFile => Path.Combine(NodeSettings, "state.txt");
 
     public string Tls => Path.Combine(NodeSettings, "tls");
 

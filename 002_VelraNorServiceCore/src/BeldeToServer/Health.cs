@@ -99,15 +99,16 @@ public static class Health
             return false;
         }
 
+        return HealthCheck.ListenersBelongTo(Listeners(NodeNames.ApiPort), ParentOf, nodeProcess);
+    }
+
+    // The processes listening on a local port, from Windows' TCP table.
+    public static IReadOnlyList<int> Listeners(int port)
+    {
         var size = 0;
         GetExtendedTcpTable(null, ref size, false, 2, 3, 0);
         var table = new byte[size];
-        if (GetExtendedTcpTable(table, ref size, false, 2, 3, 0) != 0)
-        {
-            return false;
-        }
-
-        return HealthCheck.ListenersBelongTo(TcpTable.ListenerPids(table, NodeNames.ApiPort), ParentOf, nodeProcess);
+        return GetExtendedTcpTable(table, ref size, false, 2, 3, 0) == 0 ? TcpTable.ListenerPids(table, port) : [];
     }
 
     private static int? ParentOf(int process)

@@ -1,12 +1,15 @@
 using System.Diagnostics;
 using System.Net;
+using System.ServiceProcess;
 using System.Text.Json;
 
 namespace VelraNor.NodeService.Core;
 
 /// <summary>
-/// BeldeToServer.exe, the node service: one command a run. The admin commands print one JSON line and exit non-zero
-/// when they did not succeed; <c>finder</c> serves the desktop's finder pipe until it is stopped.
+/// BeldeToServer.exe, the node service: one command a run. <c>setup</c> sets up this PC as kind.txt says and exits with
+/// the SetupResult; <c>run</c> is the service, keeping the shop API up until it is stopped. The admin commands print
+/// one JSON line and exit non-zero when they did not succeed; <c>finder</c> serves the desktop's finder pipe until it
+/// is stopped.
 /// </summary>
 internal static class Program
 {
@@ -14,15 +17,27 @@ internal static class Program
     {
         var install = InstallLayout.FromExecutable(AppContext.BaseDirectory) with { Windows = OperatingSystem.IsWindows() };
         var data = new DataLayout(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), NodeNames.Folder));
-        return Command(args, install, data, new LocalPlatform(), new FileLog(Path.Combine(data.Logs, "node-service.log")));
+        return Command(args, install, data, new LocalPlatform(install, data), new FileLog(Path.Combine(data.Logs, "node-service.log")));
     }
 
     internal static async Task<int> Command(string[] args, InstallLayout install, DataLayout data, IEnrollmentPlatform platform, ILog log)
     {
-        var environment = ChildEnvironment.Build(Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
-            .ToDictionary(entry => (string)entry.Key, entry => (string?)entry.Value ?? ""), install.NodeRuntime, install.Windows);
+        var environment = ChildEnvironment.Build(LocalPlatform.Variables, install.NodeRuntime, install.Windows);
         switch (args)
         {
+            case ["setup"] when platform is ISetupPlatform setupPlatform:
+            {
+                // The log's file is written once setup has secured its folder.
+                var file = log as FileLog;
+                file?.Hold();
+                var setup = new NodeSetup(install, data, setupPlatform, log) { FoldersSecured = file is null ? null : file.Release };
+                var cashier = File.Exists(install.KindFile) && File.ReadAllText(install.KindFile).Trim() == "cashier";
+                var result = cashier ? setup.RunCashier() : setup.Run();
+                log.Write($"Setup ended: {result}.");
+                return (int)result;
+            }
+            case ["run"] when platform is LocalPlatform local:
+                return await Service.Run(NodeNames.NodeService, token => Serve(install, data, local, log, token));
             case ["owners"]:
                 return Answer(Administrator() ?? OwnerPassword.List(install, data, environment, Run));
             case ["owner-password"]:
@@ -58,10 +73,66 @@ internal static class Program
                 });
             }
             default:
-                Console.Error.WriteLine("Usage: BeldeToServer owners | owner-password | pcs | remove-pc | forget-shop | "
+                Console.Error.WriteLine("Usage: BeldeToServer setup | run | owners | owner-password | pcs | remove-pc | forget-shop | "
                     + "health --timeout-seconds N | migrate-status | migrate-resolve --rolled-back|--applied NAME | finder");
                 return 2;
         }
+    }
+
+    // The service: its folders are checked first, and a logs folder that cannot be proven safe, or a PC without
+    // node.env, ends it as a failure once it is seen running. Degraded folders are warnings for the dashboard.
+    private static async Task<int> Serve(InstallLayout install, DataLayout data, LocalPlatform platform, ILog log, CancellationToken stop)
+    {
+        var file = log as FileLog;
+        file?.Hold();
+        var check = ServiceFolders.Check(data, platform, log.Write);
+        if (check.Refuse || !File.Exists(data.NodeEnv))
+        {
+            log.Write(check.Refuse ? "The service's folders are not safe." : $"{data.NodeEnv} is missing: run setup on this PC first.");
+            var code = 0;
+            ServiceFailure.End(WaitUntilRunning, exit => code = exit);
+            return code;
+        }
+
+        file?.Release();
+        var warnings = Path.Combine(data.Logs, NodeWarnings.FileName);
+        var kept = File.Exists(warnings)
+            ? File.ReadLines(warnings).Where(line => !line.StartsWith("FOLDER_UNSAFE ") && !line.StartsWith("BACKUPS_OFF ")).ToList() : [];
+        File.WriteAllLines(warnings, [.. kept, .. ServiceFolders.Warnings(data, check)]);
+        return (int)await Supervisor(install, data, platform, log).RunAsync(stop);
+    }
+
+    private static void WaitUntilRunning(TimeSpan limit)
+    {
+        if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+        {
+            using var service = new ServiceController(NodeNames.NodeService);
+            service.WaitForStatus(ServiceControllerStatus.Running, limit);
+        }
+    }
+
+    // The supervisor of this node: the node init entry migrates and the server entry is the API, both with node.env;
+    // the database is the one node.env names, which this service starts and watches only when it is the bundled one.
+    // Its states are recorded where health reads them, and a recorded restore holds it.
+    internal static NodeSupervisor Supervisor(InstallLayout install, DataLayout data, LocalPlatform platform, ILog log)
+    {
+        var environment = ChildEnvironment.Build(LocalPlatform.Variables, install.NodeRuntime, install.Windows);
+        var settings = NodeSettings.Parse(File.ReadAllText(data.NodeEnv));
+        var url = new Uri(settings["DATABASE_URL"]);
+        var database = new DatabaseAddress(url.Host, url.Port < 0 ? 5432 : url.Port);
+        var bundled = NodeSettings.BundledDatabasePassword(settings) is not null;
+        ProcessSpec Node(string entry, IReadOnlyDictionary<string, string> variables) =>
+            new(install.NodeExe, ["--env-file=" + data.NodeEnv, entry], install.Server, variables);
+        return new NodeSupervisor(Node(install.NodeInitEntry, environment),
+            Node(install.ServerEntry, new Dictionary<string, string>(environment) { ["PRINTER_PAIRING_FILE"] = data.PrinterPairing }),
+            token => NodeSupervisor.Accepts(database, token), log)
+        {
+            State = state => File.WriteAllText(data.NodeStateFile, state + "\n"),
+            RestoreInProgress = () => File.Exists(data.NodeStateFile)
+                && NodeState.Word(File.ReadAllText(data.NodeStateFile)) == NodeState.RestoreInProgress,
+            DatabaseIdentity = bundled ? platform.DatabaseIdentity : null,
+            StartDatabase = bundled ? platform.StartDatabase : null,
+        };
     }
 
     // An admin command needs an administrator (root elsewhere); without one it answers that word.

@@ -96,7 +96,7 @@ function attemptOf(data, dev, jobId, token) {
   return { job, attempt };
 }
 
-function queue(body) {
+async function queue(body) {
   const { printerKey, payload } = body;
   if (typeof printerKey !== 'string' || printerKey.length === 0 || payload === null || typeof payload !== 'object')
     throw new Refusal(400, 'INVALID_REQUEST');
@@ -105,7 +105,7 @@ function queue(body) {
   const expiresAt = new Date(now + (drawer ? 30_000 : 3_600_000)).toISOString();
   if (drawer) Object.assign(payload, { requestedAt: new Date(now).toISOString(), expiresAt });
   const job = { id: 'job-' + crypto.randomUUID(), printerKey, payload, expiresAt, status: 'QUEUED', deviceId: null, attempts: [] };
-  store.change((data) => data.jobs.push(job));
+  await store.change((data) => data.jobs.push(job));
   return job;
 }
 

@@ -1,7 +1,8 @@
 // Stand-in for the shop server (a Node.js program in the real product). It answers only what BeldeTo's own code
 // calls: the app's documents (tiny pages), /health, one export, the printer device API, and a PC's join (join.js,
 // which also answers the finder once there is a key). HTTPS with
-// TLS_KEY_FILE and TLS_CERT_FILE, else HTTP; on HOST (127.0.0.1) and PORT (NodeNames.ApiPort, 47800).
+// TLS_KEY_FILE and TLS_CERT_FILE, else HTTP; on HOST (127.0.0.1) and PORT (NodeNames.ApiPort, 47800). Its data is in
+// store.js. Run by the node service, whose pipe is its input, it stops when that input closes.
 'use strict';
 const http = require('node:http');
 const https = require('node:https');
@@ -40,8 +41,8 @@ async function readBody(request) {
   try { return text.length === 0 ? {} : JSON.parse(text); } catch { throw new devices.Refusal(400, 'INVALID_JSON'); }
 }
 
-function exportOrders() {
-  const rows = store.read().jobs.map((job) => [job.id, job.printerKey, job.payload.kind ?? '', job.status].join(','));
+async function exportOrders() {
+  const rows = (await store.read()).jobs.map((job) => [job.id, job.printerKey, job.payload.kind ?? '', job.status].join(','));
   return ['job,printer,kind,status', ...rows].join('\r\n') + '\r\n';
 }
 
@@ -51,14 +52,14 @@ async function route(request, response) {
   const body = request.method === 'POST' ? await readBody(request) : {};
   if (path === '/health') return send(response, 200, { status: 'ok' });
   if (path.startsWith('/api/v1/devices/'))
-    return send(response, 200, devices.handle(request.method, path.slice('/api/v1/devices/'.length), request.headers, body));
-  const joined = join.handle(request.method, path, body, request.socket.remoteAddress.replace(/^::ffff:/, ''), keyPin);
+    return send(response, 200, await devices.handle(request.method, path.slice('/api/v1/devices/'.length), request.headers, body));
+  const joined = await join.handle(request.method, path, body, request.socket.remoteAddress.replace(/^::ffff:/, ''), keyPin);
   if (joined !== undefined) return send(response, 200, joined);
-  if (path === '/dev/jobs' && request.method === 'POST') return send(response, 201, devices.queue(body));
-  if (path === '/dev/jobs') return send(response, 200, store.read().jobs.map(({ id, printerKey, status, attempts }) =>
+  if (path === '/dev/jobs' && request.method === 'POST') return send(response, 201, await devices.queue(body));
+  if (path === '/dev/jobs') return send(response, 200, (await store.read()).jobs.map(({ id, printerKey, status, attempts }) =>
     ({ id, printerKey, status, outcome: attempts.at(-1)?.outcome ?? null, code: attempts.at(-1)?.code ?? null })));
   if (path === '/api/v1/exports/orders.csv')
-    return send(response, 200, exportOrders(), 'text/csv', { 'Content-Disposition': 'attachment; filename="orders.csv"' });
+    return send(response, 200, await exportOrders(), 'text/csv', { 'Content-Disposition': 'attachment; filename="orders.csv"' });
   if (request.method === 'GET' && (pages[path.replace(/\/$/, '') || '/'] || /^\/(login|account)\/[A-Za-z0-9-]{1,80}$/.test(path)))
     return send(response, 200, page(path.replace(/\/$/, '') || '/'), 'text/html; charset=utf-8');
   throw new devices.Refusal(404, 'NOT_FOUND');
@@ -80,5 +81,6 @@ const keyPin = tls && crypto.createHash('sha256')
 const server = tls ? https.createServer(tls, serve) : http.createServer(serve);
 const port = Number(process.env.PORT || 47800);
 const host = process.env.HOST || '127.0.0.1';
-server.listen(port, host, () => console.log(`Shop server stand-in on ${tls ? 'https' : 'http'}://${host}:${port}/ (store ${store.file})`));
+server.listen(port, host, () => console.log(`Shop server stand-in on ${tls ? 'https' : 'http'}://${host}:${port}/ (store ${store.url ? 'in PostgreSQL' : store.file})`));
 if (keyPin) join.answerFinder(Number(process.env.FINDER_PORT || 47802), keyPin);
+if (fs.fstatSync(0).isFIFO()) process.stdin.on('end', () => process.exit(0)).resume();

@@ -14,11 +14,11 @@ const maxWaiting = 5;
 // Answers every finder question with the shop's name and the pin of the key the API serves.
 function answerFinder(port, keyPin) {
   const socket = dgram.createSocket({ type: 'udp4', reuseAddr: true });
-  socket.on('message', (message, from) => {
+  socket.on('message', async (message, from) => {
     let asked;
     try { asked = JSON.parse(message.toString('utf8')); } catch { return; }
     if (asked?.find !== 'BeldeTo') return;
-    const name = store.read().shop?.name ?? 'BeldeTo';
+    const name = (await store.read()).shop?.name ?? 'BeldeTo';
     socket.send(JSON.stringify({ name, pin: keyPin }), from.port, from.address);
   });
   socket.bind(port, '0.0.0.0');
@@ -81,8 +81,8 @@ function setup(body) {
   });
 }
 
-function login(body) {
-  const owner = store.read().owners.find((entry) => entry.username === body.username);
+async function login(body) {
+  const owner = (await store.read()).owners.find((entry) => entry.username === body.username);
   if (!owner || typeof body.password !== 'string' || !store.passwordMatches(body.password, owner.password))
     throw new Refusal(401, 'INVALID_CREDENTIALS');
   return { username: owner.username, name: owner.name };
@@ -97,7 +97,7 @@ function handle(method, path, body, address, keyPin) {
   }
   if (method === 'POST' && path === '/api/v1/setup') return setup(body);
   if (method === 'POST' && path === '/api/v1/auth/login') return login(body);
-  if (method === 'GET' && path === '/dev/pcs') return store.read().joins;
+  if (method === 'GET' && path === '/dev/pcs') return store.read().then((data) => data.joins);
   if (method === 'POST' && (match = /^\/dev\/pcs\/([^/]+)\/(allow|refuse)$/.exec(path))) return decide(match[1], match[2] === 'allow');
   return undefined;
 }

@@ -15,8 +15,8 @@ function fail(code, message) {
   process.exit(code);
 }
 
-function migrate([command, mode, name]) {
-  const data = store.read();
+async function migrate([command, mode, name]) {
+  const data = await store.read();
   const recorded = (entry) => data.migrations.find((migration) => migration.name === entry);
   if (command === 'status') {
     console.log(`${migrations.length} migration${migrations.length === 1 ? '' : 's'} found in migrations`);
@@ -28,7 +28,7 @@ function migrate([command, mode, name]) {
     return fail(1);
   }
   if (!migrations.includes(name)) fail(1, `Error: P3017 The migration ${name} could not be found.`);
-  store.change((current) => {
+  await store.change((current) => {
     let entry = current.migrations.find((migration) => migration.name === name);
     if (mode === '--applied') {
       if (entry?.appliedAt) fail(1, `Error: P3008 The migration \`${name}\` is already recorded as applied in the database.`);
@@ -42,8 +42,8 @@ function migrate([command, mode, name]) {
   console.log(`Migration ${name} marked as ${mode === '--applied' ? 'applied' : 'rolled back'}.`);
 }
 
-function admin(action) {
-  const data = store.read();
+async function admin(action) {
+  const data = await store.read();
   if (data.owners.length === 0) fail(3, 'The shop is not set up.');
   if (action === 'pcs') {
     return console.log(JSON.stringify({ pcs: data.pcs.filter((pc) => !pc.removed).map(({ id, name, lastSeenAt }) => ({ id, name, lastSeenAt })) }));
@@ -72,5 +72,4 @@ function admin(action) {
 }
 
 const args = process.argv.slice(2);
-if (args[0] === 'migrate') migrate(args.slice(1));
-else admin(process.env.NODE_ACTION);
+(args[0] === 'migrate' ? migrate(args.slice(1)) : admin(process.env.NODE_ACTION)).catch((error) => fail(1, error.message));

@@ -1,15 +1,54 @@
-// Stand-in for the shop server's data store (the real server keeps it in PostgreSQL): one JSON file, read
-// whole and written whole by each call, shared by the API (index.js) and the admin entry (nodeAdmin.js).
+// Stand-in for the shop server's data store, shared by the API (index.js), the admin entry (nodeAdmin.js) and the
+// node initializer (nodeInit.js). With DATABASE_URL, as the node service runs them, the shop is one JSON document in
+// the shop_store table of that PostgreSQL database (made by the first migration) and each migration's record is a row
+// of _migrations. Without it, everything is one JSON file (SHOP_STORE, by default stubs/server/shop.json). Each call
+// reads the store whole, and a change writes it whole.
 'use strict';
 const fs = require('node:fs');
 const path = require('node:path');
 const crypto = require('node:crypto');
 
+const url = process.env.DATABASE_URL;
 const file = process.env.SHOP_STORE || path.join(__dirname, '..', 'shop.json');
 
-function read() {
-  const data = fs.existsSync(file) ? JSON.parse(fs.readFileSync(file, 'utf8')) : {};
-  return { shop: null, owners: [], pcs: [], joins: [], devices: [], jobs: [], migrations: [], ...data };
+const shaped = (data) => ({ shop: null, owners: [], pcs: [], joins: [], devices: [], jobs: [], migrations: [], ...data });
+
+// One connection for one piece of work, in one transaction.
+async function database(work) {
+  const { Client } = require('pg');
+  const client = new Client({ connectionString: url });
+  await client.connect();
+  try {
+    await client.query('BEGIN');
+    const result = await work(client);
+    await client.query('COMMIT');
+    return result;
+  } catch (error) {
+    await client.query('ROLLBACK').catch(() => {});
+    throw error;
+  } finally {
+    await client.end();
+  }
+}
+
+async function load(client, lock) {
+  await client.query('CREATE TABLE IF NOT EXISTS _migrations (name text PRIMARY KEY, entry jsonb NOT NULL)');
+  const migrations = (await client.query('SELECT entry FROM _migrations ORDER BY name')).rows.map((row) => row.entry);
+  const shop = (await client.query("SELECT to_regclass('shop_store') AS made")).rows[0].made
+    && (await client.query(`SELECT data FROM shop_store WHERE id = 1${lock ? ' FOR UPDATE' : ''}`)).rows[0];
+  return shaped({ ...shop?.data, migrations });
+}
+
+async function save(client, { migrations, ...data }) {
+  for (const entry of migrations)
+    await client.query('INSERT INTO _migrations VALUES ($1, $2) ON CONFLICT (name) DO UPDATE SET entry = $2', [entry.name, entry]);
+  if ((await client.query("SELECT to_regclass('shop_store') AS made")).rows[0].made)
+    await client.query('INSERT INTO shop_store VALUES (1, $1) ON CONFLICT (id) DO UPDATE SET data = $1', [data]);
+}
+
+async function read() {
+  if (url) return database((client) => load(client, false));
+  return shaped(fs.existsSync(file) ? JSON.parse(fs.readFileSync(file, 'utf8')) : {});
 }
 
 function write(data) {
@@ -18,13 +57,24 @@ function write(data) {
   fs.renameSync(temporary, file);
 }
 
-// Runs one change against the store and saves it.
-function change(action) {
-  const data = read();
+// Runs one change against the store and saves it; a change that throws saves nothing.
+async function change(action) {
+  if (url) {
+    return database(async (client) => {
+      const data = await load(client, true);
+      const result = action(data);
+      await save(client, data);
+      return result;
+    });
+  }
+  const data = await read();
   const result = action(data);
   write(data);
   return result;
 }
+
+// Runs a migration's SQL against the database.
+const apply = (sql) => database((client) => client.query(sql));
 
 const secret = () => crypto.randomBytes(32).toString('base64url');
 const hash = (value) => crypto.createHash('sha256').update(value).digest('base64url');
@@ -45,4 +95,4 @@ function passwordMatches(password, stored) {
 const passwordAllowed = (password) => typeof password === 'string' && [...password].length >= 4
   && Buffer.byteLength(password) <= 72 && !/[\r\n]/.test(password);
 
-module.exports = { file, read, write, change, secret, hash, hmac, same, passwordHash, passwordMatches, passwordAllowed };
+module.exports = { url, file, read, change, apply, secret, hash, hmac, same, passwordHash, passwordMatches, passwordAllowed };

@@ -1,2 +1,3 @@
 -- The server stand-in's whole store: one JSON document.
 CREATE TABLE shop_store (id integer PRIMARY KEY, data jsonb NOT NULL);
+INSERT INTO shop_store VALUES (1, '{}');
