@@ -152,7 +152,8 @@ public sealed class LocalPlatform(InstallLayout install, DataLayout data) : IEnr
         }
 
         // The grants become the folder's owner, group and mode: root owns it, and the postgres account is its group
-        // where the database service or the installing user is granted access; the users are the others. Where the
+        // where the database service or the installing user is granted access; what the users may read, every account
+        // may read. Where the
         // database service has full control, the folder is the cluster, which the postgres account owns with all
         // that is in it.
         var database = folder.Grants.Where(grant => grant.Account is DatabaseUser || grant.Account == DatabaseAccount).ToList();
