@@ -52,8 +52,22 @@ public sealed class ServerPcTests : IDisposable
     private string Password() => NodeSettings.BundledDatabasePassword(NodeSettings.Parse(File.ReadAllText(data.NodeEnv)))!;
 
     // The node's API process, started by the supervisor.
-    private int? Api() => Process.GetProcessesByName("node")
-        .FirstOrDefault(process => File.ReadAllText($"/proc/{process.Id}/cmdline").Contains(install.ServerEntry))?.Id;
+    private int? Api()
+    {
+        foreach (var process in Process.GetProcessesByName("node"))
+        {
+            try
+            {
+                if (File.ReadAllText($"/proc/{process.Id}/cmdline").Contains(install.ServerEntry)) return process.Id;
+            }
+            catch (IOException)
+            {
+                // It ended meanwhile.
+            }
+        }
+
+        return null;
+    }
 
     private async Task<bool> Answers()
     {
