@@ -31,23 +31,26 @@ async function database(work) {
   }
 }
 
+// The store as one transaction sees it, with what saving it needs: whether the shop's table is made yet, and the
+// migration records as they were read, so that only a change to them writes them.
 async function load(client, lock) {
   await client.query('CREATE TABLE IF NOT EXISTS _migrations (name text PRIMARY KEY, entry jsonb NOT NULL)');
   const migrations = (await client.query('SELECT entry FROM _migrations ORDER BY name')).rows.map((row) => row.entry);
-  const shop = (await client.query("SELECT to_regclass('shop_store') AS made")).rows[0].made
-    && (await client.query(`SELECT data FROM shop_store WHERE id = 1${lock ? ' FOR UPDATE' : ''}`)).rows[0];
-  return shaped({ ...shop?.data, migrations });
+  const made = (await client.query("SELECT to_regclass('shop_store') AS made")).rows[0].made !== null;
+  const shop = made && (await client.query(`SELECT data FROM shop_store WHERE id = 1${lock ? ' FOR UPDATE' : ''}`)).rows[0];
+  return { data: shaped({ ...shop?.data, migrations }), made, recorded: JSON.stringify(migrations) };
 }
 
-async function save(client, { migrations, ...data }) {
-  for (const entry of migrations)
-    await client.query('INSERT INTO _migrations VALUES ($1, $2) ON CONFLICT (name) DO UPDATE SET entry = $2', [entry.name, entry]);
-  if ((await client.query("SELECT to_regclass('shop_store') AS made")).rows[0].made)
-    await client.query('INSERT INTO shop_store VALUES (1, $1) ON CONFLICT (id) DO UPDATE SET data = $1', [data]);
+async function save(client, { data: { migrations, ...data }, made, recorded }) {
+  if (JSON.stringify(migrations) !== recorded) {
+    for (const entry of migrations)
+      await client.query('INSERT INTO _migrations VALUES ($1, $2) ON CONFLICT (name) DO UPDATE SET entry = $2', [entry.name, entry]);
+  }
+  if (made) await client.query('INSERT INTO shop_store VALUES (1, $1) ON CONFLICT (id) DO UPDATE SET data = $1', [data]);
 }
 
 async function read() {
-  if (url) return database((client) => load(client, false));
+  if (url) return database(async (client) => (await load(client, false)).data);
   return shaped(fs.existsSync(file) ? JSON.parse(fs.readFileSync(file, 'utf8')) : {});
 }
 
@@ -61,9 +64,9 @@ function write(data) {
 async function change(action) {
   if (url) {
     return database(async (client) => {
-      const data = await load(client, true);
-      const result = action(data);
-      await save(client, data);
+      const loaded = await load(client, true);
+      const result = action(loaded.data);
+      await save(client, loaded);
       return result;
     });
   }
