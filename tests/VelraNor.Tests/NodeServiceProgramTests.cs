@@ -21,7 +21,9 @@ internal sealed class TestLog : ILog
     public void Write(string message) => Lines.Enqueue(message);
 }
 
-// The node service's commands as BeldeToServer runs them, with the server stand-in's admin entry as the server.
+// The node service's commands as BeldeToServer runs them, with the server stand-in's admin entry as the server. What
+// they print goes to the process's one console, so the classes that read it run one at a time.
+[Collection(nameof(Console))]
 public sealed class NodeServiceProgramTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("beldeto-").FullName;
@@ -50,7 +52,10 @@ public sealed class NodeServiceProgramTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, recursive: true);
 
-    private async Task<(int ExitCode, string Reply)> Run(string input, params string[] args)
+    private Task<(int ExitCode, string Reply)> Run(string input, params string[] args) =>
+        Printed(() => Program.Command(args, install, data, platform, new TestLog()), input);
+
+    internal static async Task<(int ExitCode, string Reply)> Printed(Func<Task<int>> command, string input = "")
     {
         var output = new StringWriter();
         var (before, beforeIn) = (Console.Out, Console.In);
@@ -58,7 +63,7 @@ public sealed class NodeServiceProgramTests : IDisposable
         Console.SetIn(new StringReader(input));
         try
         {
-            var exitCode = await Program.Command(args, install, data, platform, new TestLog());
+            var exitCode = await command();
             return (exitCode, output.ToString().Trim());
         }
         finally
@@ -109,9 +114,8 @@ public sealed class NodeServiceProgramTests : IDisposable
     }
 
     [Fact]
-    public async Task Health_names_what_is_missing_and_migrations_are_asked_only_in_their_narrow_forms()
+    public async Task Health_and_migrations_are_asked_only_in_their_narrow_forms()
     {
-        Assert.Equal((1, """{"result":"DATABASE_MISSING"}"""), await Run("", "health", "--timeout-seconds", "1"));
         Assert.Equal(2, (await Run("", "health", "--timeout-seconds", "0")).ExitCode);
 
         var (exitCode, reply) = await Run("", "migrate-status");

@@ -9,6 +9,7 @@ namespace VelraNor.Tests;
 // Setup of a server PC and the service's run as BeldeToServer does them, as root, with Debian's PostgreSQL tools (run
 // as the postgres account) and the server stand-in. The cluster listens on the fixed database port, so these run one
 // at a time; the cluster is stopped at the end.
+[Collection(nameof(Console))]
 public sealed class ServerPcTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("beldeto-pc-").FullName;
@@ -48,6 +49,9 @@ public sealed class ServerPcTests : IDisposable
     }
 
     private async Task<int> Command(params string[] args) => await Program.Command(args, install, data, platform, log);
+
+    private async Task<string> HealthVerdict() =>
+        (await NodeServiceProgramTests.Printed(() => Command("health", "--timeout-seconds", "1"))).Reply;
 
     private string Password() => NodeSettings.BundledDatabasePassword(NodeSettings.Parse(File.ReadAllText(data.NodeEnv)))!;
 
@@ -120,6 +124,13 @@ public sealed class ServerPcTests : IDisposable
         Assert.Equal(NodeState.Running, File.ReadAllText(data.NodeStateFile).Trim());
         Assert.Contains(log.Lines, line => line == "The database service is stopped; starting it.");
         Assert.Contains(log.Lines, line => line.Contains("Applied migration 20261201000000_shop_store"));
+        Assert.Equal([Api()!.Value], Health.Listeners(NodeNames.ApiPort));
+
+        // Health finds the cluster's server running as the database service, and the node service installed but not
+        // running, since the supervisor runs in this process.
+        Directory.CreateDirectory(Path.GetDirectoryName(install.NodeServiceExe)!);
+        File.WriteAllText(install.NodeServiceExe, "");
+        Assert.Equal("""{"result":"NODE_NOT_RUNNING"}""", await HealthVerdict());
 
         // An API that exits is started again after the backoff.
         var first = Api()!.Value;
@@ -139,6 +150,7 @@ public sealed class ServerPcTests : IDisposable
         Assert.True(platform.Run(psql, null, TimeSpan.FromMinutes(1)).Succeeded);
         Assert.Equal(SupervisorExit.MigrationFailed, await Program.Supervisor(install, data, platform, log).RunAsync(CancellationToken.None));
         Assert.Equal("MIGRATION_FAILED 20261201000000_shop_store", File.ReadAllText(data.NodeStateFile).Trim());
+        Assert.Equal("""{"result":"MIGRATION_FAILED"}""", await HealthVerdict());
     }
 
     [Fact]

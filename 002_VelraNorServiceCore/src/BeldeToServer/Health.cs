@@ -1,7 +1,10 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Text.Json;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace VelraNor.NodeService.Core;
 
@@ -9,7 +12,9 @@ namespace VelraNor.NodeService.Core;
 /// <c>health --timeout-seconds N</c>: what the service manager says of the two services, whether the API answers on
 /// its loopback origin with the node's own key and from the node service's own process, and the state the node
 /// recorded, judged by HealthCheck until the verdict is final or the time is up. Elsewhere there is no Windows
-/// service manager, so the services are missing.
+/// service manager, so a service is its process, read from /proc: the node service is BeldeToServer.exe running
+/// <c>run</c>, and the database service is the cluster's running server. Root stands for the node service's account
+/// and postgres for the database service's.
 /// </summary>
 public static class Health
 {
@@ -19,8 +24,8 @@ public static class Health
         string word;
         while (true)
         {
-            var database = Observe(NodeNames.DatabaseService, out _);
-            var node = Observe(NodeNames.NodeService, out var nodeProcess);
+            var database = Observe(NodeNames.DatabaseService, install, data, out _);
+            var node = Observe(NodeNames.NodeService, install, data, out var nodeProcess);
             var answered = await Answers(data);
             var state = File.Exists(data.NodeStateFile) ? File.ReadAllText(data.NodeStateFile).Trim() : null;
             word = HealthCheck.Evaluate(database, node, answered, answered && Owned(nodeProcess),
@@ -37,11 +42,13 @@ public static class Health
         return word == HealthCheck.Healthy ? 0 : 1;
     }
 
-    // The commands the installer registers the services with.
+    // The commands the installer registers the services with. Elsewhere the database's is its server's command line
+    // as run starts it, with the options of setup's temporary start.
     public static string NodeCommand(InstallLayout install) => $"\"{install.NodeServiceExe}\" run";
 
-    public static string DatabaseCommand(InstallLayout install, DataLayout data) =>
-        $"\"{install.Tool("pg_ctl")}\" runservice -N \"{NodeNames.DatabaseService}\" -D \"{data.Database}\" -w";
+    public static string DatabaseCommand(InstallLayout install, DataLayout data) => OperatingSystem.IsWindows()
+        ? $"\"{install.Tool("pg_ctl")}\" runservice -N \"{NodeNames.DatabaseService}\" -D \"{data.Database}\" -w"
+        : $"\"{install.Tool("postgres")}\" -D {data.Database} {DatabaseSetup.TemporaryStartArguments(data.Database, "")[^1]}";
 
     // The API's health on the loopback origin, trusting only the key the node keeps.
     private static async Task<bool> Answers(DataLayout data)
@@ -60,12 +67,12 @@ public static class Health
         }
     }
 
-    private static ServiceObservation Observe(string name, out int process)
+    private static ServiceObservation Observe(string name, InstallLayout install, DataLayout data, out int process)
     {
         process = 0;
         if (!OperatingSystem.IsWindows())
         {
-            return new ServiceObservation(ServiceState.Missing, "", "");
+            return ObserveProcess(name, install, data, out process);
         }
 
         using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{name}");
@@ -91,10 +98,59 @@ public static class Health
         return new ServiceObservation(state, key.GetValue("ImagePath") as string ?? "", key.GetValue("ObjectName") as string ?? "");
     }
 
+    // A service whose program or cluster is not installed is missing, and one with no such process stopped, with the
+    // command and account its install gives it. A running one's command is its process's command line, and an owner
+    // that is not the service's account is named as it is.
+    private static ServiceObservation ObserveProcess(string name, InstallLayout install, DataLayout data, out int process)
+    {
+        var node = name == NodeNames.NodeService;
+        process = 0;
+        if (!File.Exists(node ? install.NodeServiceExe : data.DatabaseVersionFile))
+        {
+            return new ServiceObservation(ServiceState.Missing, "", "");
+        }
+
+        var program = node ? install.NodeServiceExe : install.Tool("postgres");
+        process = node
+            ? Processes().FirstOrDefault(pid =>
+                pid != Environment.ProcessId && SameFile($"/proc/{pid}/exe", program) && Arguments(pid) is [_, "run", ..])
+            : int.Parse(new LocalPlatform(install, data).DatabaseIdentity() ?? "0", CultureInfo.InvariantCulture);
+        if (process == 0 || Arguments(process) is not [_, .. var arguments])
+        {
+            return new ServiceObservation(ServiceState.Stopped, node ? NodeCommand(install) : DatabaseCommand(install, data),
+                NodeNames.VirtualAccount(name));
+        }
+
+        var running = SameFile($"/proc/{process}/exe", program) ? program : new FileInfo($"/proc/{process}/exe").LinkTarget;
+        var owner = new UnixFileInfo($"/proc/{process}").OwnerUser.UserName;
+        return new ServiceObservation(ServiceState.Running, string.Join(' ', [$"\"{running}\"", .. arguments]),
+            owner == (node ? "root" : "postgres") ? NodeNames.VirtualAccount(name) : owner);
+    }
+
+    private static IEnumerable<int> Processes() =>
+        Directory.EnumerateDirectories("/proc").Select(Path.GetFileName).Where(entry => entry!.All(char.IsAsciiDigit)).Select(int.Parse!);
+
+    // A process's command line; nothing once it has ended.
+    private static string[] Arguments(int process)
+    {
+        try
+        {
+            return File.ReadAllText($"/proc/{process}/cmdline").TrimEnd('\0').Split('\0');
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return [];
+        }
+    }
+
+    private static bool SameFile(string one, string other) =>
+        Syscall.stat(one, out var first) == 0 && Syscall.stat(other, out var second) == 0
+        && first.st_dev == second.st_dev && first.st_ino == second.st_ino;
+
     // Whether the API port is held by the node service's process or its children alone.
     private static bool Owned(int nodeProcess)
     {
-        if (!OperatingSystem.IsWindows() || nodeProcess == 0)
+        if (nodeProcess == 0)
         {
             return false;
         }
@@ -102,9 +158,34 @@ public static class Health
         return HealthCheck.ListenersBelongTo(Listeners(NodeNames.ApiPort), ParentOf, nodeProcess);
     }
 
-    // The processes listening on a local port, from Windows' TCP table.
+    // The processes listening on a local port, from Windows' TCP table; elsewhere, the processes holding a socket that
+    // /proc lists as listening on the port on every address or on the loopback.
     public static IReadOnlyList<int> Listeners(int port)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            var sockets = new[] { "/proc/net/tcp", "/proc/net/tcp6" }.Where(File.Exists)
+                .SelectMany(table => File.ReadLines(table).Skip(1))
+                .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                .Where(row => row.Length > 9 && row[1].Split(':') is [var address, var bound] && row[3] == "0A"
+                    && int.Parse(bound, NumberStyles.HexNumber, CultureInfo.InvariantCulture) == port
+                    && (address.All(digit => digit == '0')
+                        || address is "0100007F" or "00000000000000000000000001000000" or "0000000000000000FFFF00000100007F"))
+                .Select(row => $"socket:[{row[9]}]").ToHashSet();
+            return Processes().Where(pid =>
+            {
+                try
+                {
+                    return Directory.EnumerateFileSystemEntries($"/proc/{pid}/fd")
+                        .Any(fd => new FileInfo(fd).LinkTarget is { } target && sockets.Contains(target));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    return false;
+                }
+            }).ToList();
+        }
+
         var size = 0;
         GetExtendedTcpTable(null, ref size, false, 2, 3, 0);
         var table = new byte[size];
@@ -115,12 +196,19 @@ public static class Health
     {
         try
         {
+            // Elsewhere the parent follows the state after the command's name in /proc's stat.
+            if (!OperatingSystem.IsWindows())
+            {
+                var stat = File.ReadAllText($"/proc/{process}/stat");
+                return int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1], CultureInfo.InvariantCulture);
+            }
+
             using var running = System.Diagnostics.Process.GetProcessById(process);
             var basic = new BasicInformation();
             return NtQueryInformationProcess(running.Handle, 0, ref basic, Marshal.SizeOf<BasicInformation>(), out _) == 0
                 ? (int)basic.ParentProcessId : null;
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception or IOException)
         {
             return null;
         }
