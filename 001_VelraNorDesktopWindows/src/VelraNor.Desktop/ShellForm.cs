@@ -309,6 +309,8 @@ internal sealed partial class ShellForm : Form {
         strip.Visible = retry.Available || updateLabel.Available;
         status.Available = !updateLabel.Available || retry.Available;
         updateLabel.Spring = updateLabel.Available && !status.Available;
+        // Mono does not lay a showing strip out again when an item becomes available; Windows already has.
+        strip.PerformLayout();
     }
 
     private void ShowRetry(bool show) { retry.Available = show; SyncStrip(); }

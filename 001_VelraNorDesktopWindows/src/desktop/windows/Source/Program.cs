@@ -227,8 +227,10 @@ static class Program
         try
         {
             if (!File.Exists(path) || !OwnedByAdministrators(path)) return null;
-            return System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData
-                .Unprotect(File.ReadAllBytes(path), null, System.Security.Cryptography.DataProtectionScope.LocalMachine));
+            // Elsewhere the node service writes the credential's bytes as they are, having no DPAPI.
+            var bytes = File.ReadAllBytes(path);
+            return System.Text.Encoding.UTF8.GetString(Environment.OSVersion.Platform != PlatformID.Win32NT ? bytes
+                : System.Security.Cryptography.ProtectedData.Unprotect(bytes, null, System.Security.Cryptography.DataProtectionScope.LocalMachine));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
             System.Security.Cryptography.CryptographicException) { return null; }
