@@ -58,7 +58,7 @@ internal static class Program
                 wait = RetryPolicy.Delay(++failures, error.RetryAfter, Random.Shared.NextDouble());
                 Console.Error.WriteLine($"{error.Message} Trying again in {wait.TotalSeconds:0} s.");
             }
-            catch (HttpRequestException error)
+            catch (Exception error) when (error is HttpRequestException || error is OperationCanceledException && !stop.IsCancellationRequested)
             {
                 wait = RetryPolicy.NoAnswerDelay(++failures, Random.Shared.NextDouble());
                 Console.Error.WriteLine($"{error.Message} Trying again in {wait.TotalSeconds:0} s.");

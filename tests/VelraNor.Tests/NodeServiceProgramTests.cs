@@ -239,6 +239,26 @@ public sealed class PcFinderTests : IDisposable
     }
 
     [Fact]
+    public async Task Nothing_found_is_said_only_after_a_watched_look_of_its_own()
+    {
+        var now = DateTimeOffset.UnixEpoch;
+        var looking = new PcFinder(data, platform, shops, link, "Till 3", new TestLog()) { Now = () => now };
+        async Task<string> Look()
+        {
+            looking.Status();
+            await looking.Step(CancellationToken.None);
+            return looking.Peek().State;
+        }
+
+        Assert.Equal(PcFinder.Looking, await Look());
+        now += PcFinder.NothingAfter;
+        Assert.Equal(PcFinder.NothingFound, await Look());
+        now += PcFinder.WatchedFor * 2;
+        await looking.Step(CancellationToken.None);
+        Assert.Equal(PcFinder.Looking, await Look());
+    }
+
+    [Fact]
     public async Task A_refused_ask_waits_for_ask_again()
     {
         shops.Answers.Add(new ShopAnswer(Pin, "Chez Nous", Here));

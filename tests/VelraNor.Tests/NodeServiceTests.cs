@@ -10,7 +10,7 @@ public sealed class NodeServiceTests : IDisposable
     private readonly string folder = Directory.CreateTempSubdirectory("node-").FullName;
     private readonly InstallLayout install = new("/opt/beldeto", Windows: false);
     private readonly DataLayout data;
-    private readonly Dictionary<string, string> environment = new() { ["PATH"] = "/usr/bin" };
+    private readonly Dictionary<string, string> environment = new() { ["PATH"] = "/usr/bin", ["http_proxy"] = "", ["HTTP_PROXY"] = "" };
     private readonly List<(ProcessSpec Spec, string Input)> runs = [];
 
     public NodeServiceTests() => data = new DataLayout(folder);
@@ -88,6 +88,11 @@ public sealed class NodeServiceTests : IDisposable
         Assert.Equal("127.0.0.1 localhost\r\n10.0.0.5 files # office\r\n", File.ReadAllText(hosts));
         Assert.Null(HostsFile.Address(File.ReadAllText(hosts), "pos.internal"));
         Assert.Equal("a\n", HostsFile.Without("a\n1.2.3.4 pos.internal\n", "pos.internal"));
+
+        byte[] marked = [0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("# Café\r\n")];
+        File.WriteAllBytes(hosts, marked);
+        HostsFile.Set(hosts, "pos.internal", "10.0.0.5");
+        Assert.Equal(marked, File.ReadAllBytes(hosts)[..marked.Length]);
     }
 
     private static readonly string DatabaseCommand = "\"C:\\BeldeTo\\pg_ctl.exe\" runservice";

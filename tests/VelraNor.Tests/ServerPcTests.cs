@@ -176,7 +176,7 @@ public sealed class ServerPcTests : IDisposable
     }
 
     [Fact]
-    public async Task The_service_refuses_to_start_when_its_logs_folder_is_not_safe()
+    public async Task The_service_refuses_to_start_when_its_logs_folder_is_not_safe_or_it_is_not_set_up()
     {
         Directory.CreateDirectory(data.Logs);
         Syscall.lchown(data.Logs, 65534, 65534);
@@ -184,5 +184,10 @@ public sealed class ServerPcTests : IDisposable
         Assert.Equal(ServiceFailure.ExitCode, await Command("run"));
         Assert.Contains(log.Lines, line => line.StartsWith($"{data.Logs} is owned by uid 65534"));
         Assert.False(File.Exists(data.NodeStateFile));
+
+        Syscall.lchown(data.Logs, 0, 0);
+        var file = Path.Combine(data.Logs, "node-service.log");
+        Assert.Equal(ServiceFailure.ExitCode, await Program.Command(["run"], install, data, platform, new FileLog(file)));
+        Assert.Contains("node.env is missing", File.ReadAllText(file));
     }
 }

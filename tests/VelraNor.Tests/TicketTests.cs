@@ -106,6 +106,7 @@ public sealed class TicketTests
     [InlineData("\"timezone\": \"UTC\"", "\"timezone\": \"Nowhere/Else\"")]
     [InlineData("\"openDrawer\": false", "\"openDrawer\": true")]
     [InlineData("\"number\": 42", "\"number\": \"42\"")]
+    [InlineData("\"tableName\": \"T4\"", "\"tableName\": \"T4\\u001bp\"")]
     public void A_malformed_payload_fails_as_render_failed(string field, string broken)
     {
         var text = Payload("RECEIPT").GetRawText();

@@ -228,7 +228,7 @@ internal sealed partial class ShellForm : Form {
             if (response.Headers.TryGetValues("Content-Security-Policy", out var policies))
                 foreach (var item in policies) if (!item.Contains('\r') && !item.Contains('\n')) headers += $"\r\nContent-Security-Policy: {item}";
             args.Response = environment.CreateWebResourceResponse(new MemoryStream(bytes, writable: false), (int)response.StatusCode, "OK", headers);
-        } catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException or InvalidOperationException) {
+        } catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or TaskCanceledException or InvalidOperationException) {
             if (!closed && !browserFailed) args.Response = environment.CreateWebResourceResponse(
                 null,
                 503,

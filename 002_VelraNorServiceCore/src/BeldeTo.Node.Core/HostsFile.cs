@@ -70,7 +70,7 @@ public static class HostsFile
     /// file's bytes are read as they stand: Latin-1 decodes and re-encodes every byte to itself, whatever the codepage.</summary>
     public static bool Set(string path, string name, string address)
     {
-        var current = File.Exists(path) ? File.ReadAllText(path, Encoding.Latin1) : "";
+        var current = File.Exists(path) ? Encoding.Latin1.GetString(File.ReadAllBytes(path)) : "";
         var updated = With(current, name, address);
         if (updated == current) return false;
         Replace(path, updated);
@@ -81,7 +81,7 @@ public static class HostsFile
     public static void Remove(string path, string name)
     {
         if (!File.Exists(path)) return;
-        var current = File.ReadAllText(path, Encoding.Latin1);
+        var current = Encoding.Latin1.GetString(File.ReadAllBytes(path));
         var updated = Without(current, name);
         if (updated != current) Replace(path, updated);
     }

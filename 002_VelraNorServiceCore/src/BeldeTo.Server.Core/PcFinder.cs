@@ -207,6 +207,7 @@ public sealed class PcFinder
 
         if (!watched)
         {
+            lookingSince = null;
             Show(PcFinder.Looking);
             return Idle;
         }

@@ -17,6 +17,12 @@ internal static class Program
     {
         var install = InstallLayout.FromExecutable(AppContext.BaseDirectory) with { Windows = OperatingSystem.IsWindows() };
         var data = new DataLayout(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), NodeNames.Folder));
+        if (args is ["owner-password"] or ["remove-pc"])
+        {
+            // The desktop writes its request in UTF-8.
+            Console.InputEncoding = new System.Text.UTF8Encoding(false);
+        }
+
         return Command(args, install, data, new LocalPlatform(install, data), new FileLog(Path.Combine(data.Logs, "node-service.log")));
     }
 
@@ -56,6 +62,7 @@ internal static class Program
                 return await Health.Run(install, data, TimeSpan.FromSeconds(seconds));
             case ["migrate-status"] or ["migrate-resolve", ..] when AdminMigration.Parse(args) is { } prisma:
             {
+                if (Administrator() is { } refused) { return Answer(refused); }
                 var (exitCode, output) = Run(new ProcessSpec(install.NodeExe, ["--env-file=" + data.NodeEnv, install.NodeAdminEntry, .. prisma],
                     install.Server, environment), "", OwnerPassword.Timeout);
                 Console.WriteLine(JsonSerializer.Serialize(new { result = exitCode == 0 ? ShopPcs.Ok : ShopPcs.Failed, output = output.TrimEnd() }));
@@ -88,6 +95,7 @@ internal static class Program
         var check = ServiceFolders.Check(data, platform, log.Write);
         if (check.Refuse || !File.Exists(data.NodeEnv))
         {
+            if (!check.Refuse) { file?.Release(); }
             log.Write(check.Refuse ? "The service's folders are not safe." : $"{data.NodeEnv} is missing: run setup on this PC first.");
             var code = 0;
             ServiceFailure.End(WaitUntilRunning, exit => code = exit);

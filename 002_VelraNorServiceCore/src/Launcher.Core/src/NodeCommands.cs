@@ -12,7 +12,7 @@ public static class NodeCommands
         string databaseUrl,
         IReadOnlyDictionary<string, string> environment)
     {
-        var settings = new Dictionary<string, string>(environment, StringComparer.OrdinalIgnoreCase)
+        var settings = new Dictionary<string, string>(environment, install.Windows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)
         {
             ["NODE_ACTION"] = "init",
             ["DATABASE_URL"] = databaseUrl,

@@ -63,7 +63,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
         // is dropped for staff copies.
         string header = l.Get("order", "Commande") + " #" + order.GetProperty("number").GetInt32().ToString(CultureInfo.InvariantCulture),
             type = l.OrderType(Text(order, "orderType")),
-            awayFrom = Optional(order, "tableName") is { Length: > 0 } table ? table
+            awayFrom = Optional(order, "tableName") is { Length: > 0 } ? Text(order, "tableName")
                 : Optional(order, "pagerNumber") is { Length: > 0 } pager
                     ? l.Get("pager", "Bipeur") + " : " + Text(order, "pagerNumber") : null;
         JsonElement items = payload.GetProperty("items");

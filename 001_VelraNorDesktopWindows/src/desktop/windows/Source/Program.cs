@@ -116,6 +116,8 @@ static class Program
         using (var identity = WindowsIdentity.GetCurrent())
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
             {
+                // Elsewhere there is no elevation: the same user would start this again, and again.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) { show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning); return; }
                 try
                 {
                     var start = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath)
@@ -140,6 +142,8 @@ static class Program
 
     static void Elevate(string argument, Action show)
     {
+        // Elsewhere there is no elevation: the same user would start this again, and again.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) { show(); return; }
         try
         {
             var start = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath)
