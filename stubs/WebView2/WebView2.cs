@@ -1,6 +1,7 @@
 // Stand-in for the WebView2 browser control (Microsoft.Web.WebView2), whose Edge runtime does not exist here: only
-// the members ShellForm uses. Navigate raises NavigationStarting, then WebResourceRequested for the document (its
-// deferral and the Response it sets are honoured; otherwise the control fetches the address itself, keeping cookies),
+// the members ShellForm uses. Navigate raises NavigationStarting (a cancelled navigation completes as OperationCanceled),
+// then WebResourceRequested for the document (its deferral and the Response it sets are honoured; otherwise the
+// control fetches the address itself, keeping cookies),
 // shows the page's text and links, or the status of a refused one, and raises NavigationCompleted. A response that is
 // not a page raises DownloadStarting and saves it where that leaves ResultFilePath. No script runs: a link with a
 // data-message attribute posts that message to WebMessageReceived, as the page's script would.
@@ -14,7 +15,7 @@ using Microsoft.Web.WebView2.Core;
 namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2WebErrorStatus { Unknown, CertificateCommonNameIsIncorrect, CertificateExpired, ClientCertificateContainsErrors, CertificateRevoked, CertificateIsInvalid }
+    public enum CoreWebView2WebErrorStatus { Unknown, CertificateCommonNameIsIncorrect, CertificateExpired, ClientCertificateContainsErrors, CertificateRevoked, CertificateIsInvalid, OperationCanceled }
     public enum CoreWebView2ServerCertificateErrorAction { AlwaysAllow, Cancel, Default }
     public enum CoreWebView2WebResourceContext { All, Document }
     public enum CoreWebView2WebResourceRequestSourceKinds { None = 0, Document = 1, All = -1 }
@@ -82,10 +83,12 @@ namespace Microsoft.Web.WebView2.Core
         public bool Cancel { get; set; }
     }
 
-    public sealed class CoreWebView2NavigationCompletedEventArgs(bool isSuccess, int httpStatusCode) : EventArgs
+    public sealed class CoreWebView2NavigationCompletedEventArgs(bool isSuccess, int httpStatusCode,
+        CoreWebView2WebErrorStatus webErrorStatus = CoreWebView2WebErrorStatus.Unknown) : EventArgs
     {
         public bool IsSuccess => isSuccess;
         public int HttpStatusCode => httpStatusCode;
+        public CoreWebView2WebErrorStatus WebErrorStatus => webErrorStatus;
     }
 
     public sealed class CoreWebView2NewWindowRequestedEventArgs(string uri) : EventArgs
@@ -221,7 +224,11 @@ namespace Microsoft.Web.WebView2.Core
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            if (starting.Cancel)
+            {
+                NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, 0, CoreWebView2WebErrorStatus.OperationCanceled));
+                return;
+            }
             var target = new Uri(uri);
             int status;
             string type, disposition = "";

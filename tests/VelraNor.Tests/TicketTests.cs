@@ -104,6 +104,7 @@ public sealed class TicketTests
     [InlineData("\"unitPrice\": \"10.00\"", "\"unitPrice\": \"10.0\"")]
     [InlineData("\"appliedToUnits\": [1]", "\"appliedToUnits\": [3]")]
     [InlineData("\"timezone\": \"UTC\"", "\"timezone\": \"Nowhere/Else\"")]
+    [InlineData("\"timezone\": \"UTC\"", "\"timezone\": \"Europe\"")]
     [InlineData("\"openDrawer\": false", "\"openDrawer\": true")]
     [InlineData("\"number\": 42", "\"number\": \"42\"")]
     [InlineData("\"tableName\": \"T4\"", "\"tableName\": \"T4\\u001bp\"")]

@@ -15,14 +15,18 @@ internal sealed partial class ShellForm {
                 if (!quiet) Message(UpdatePrompt.GaveUp(updateStatus, text), MessageBoxIcon.Information);
                 return;
             }
+            // The relaunch script is PowerShell for Windows, started once the install task is; elsewhere the shell is
+            // opened again by hand.
+            ProcessStartInfo? relaunch = null;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
+                relaunch = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe")) { UseShellExecute = false, CreateNoWindow = true };
+                foreach (var argument in Relauncher.Arguments(Application.ExecutablePath)) relaunch.ArgumentList.Add(argument);
+            }
             if (!await ShellUpdates.RunTask(ShellNames.InstallTask)) {
                 if (!quiet) Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning);
                 return;
             }
-            // The relaunch script is PowerShell for Windows; elsewhere the shell is opened again by hand.
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
-                var relaunch = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe")) { UseShellExecute = false, CreateNoWindow = true };
-                foreach (var argument in Relauncher.Arguments(Application.ExecutablePath)) relaunch.ArgumentList.Add(argument);
+            if (relaunch is not null) {
                 try { Process.Start(relaunch)?.Dispose(); }
                 catch (System.ComponentModel.Win32Exception) { }
             }

@@ -172,6 +172,8 @@ internal sealed partial class ShellForm : Form {
             };
             core.DownloadStarting += DownloadStarting;
             core.NavigationCompleted += async (_, args) => {
+                // A navigation the policy blocked leaves the page as it was.
+                if (!args.IsSuccess && args.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 pageFailed = !args.IsSuccess || args.HttpStatusCode is < 200 or >= 300;
                 ShowRetry(pageFailed);
                 status.Text = text[pageFailed ? ShellString.PageFailed : ShellString.PageLoaded];
@@ -398,7 +400,8 @@ internal sealed partial class ShellForm : Form {
             return;
         }
         if (UpdatePrompt.StillMoving(step, updateStatus, now)) return;
-        var reason = step is ForcedStep.GiveUp ? "" : UpdateView.Bar(updateStatus, text, now, since).Label;
+        var reason = step is ForcedStep.GiveUp ? "" : UpdateView.Bar(updateStatus, text, now, since).Label is { Length: > 0 } label
+            ? label : UpdatePrompt.GaveUp(updateStatus, text);
         if (reason.Length == 0) reason = text.Format(ShellString.UpdateFailed,
             text[UpdateView.ReasonKey(updateStatus?.Reason)]);
         asking = true;

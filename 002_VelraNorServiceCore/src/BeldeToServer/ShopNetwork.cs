@@ -21,7 +21,16 @@ public sealed class NetworkShopFinder(IPAddress target) : IShopFinder
     public async Task<IReadOnlyList<ShopAnswer>> Ask(CancellationToken token)
     {
         using var socket = new UdpClient(target.AddressFamily) { EnableBroadcast = true };
-        await socket.SendAsync("""{"find":"BeldeTo","protocol":1}"""u8.ToArray(), new IPEndPoint(target, NodeNames.FinderPort), token);
+        try
+        {
+            await socket.SendAsync("""{"find":"BeldeTo","protocol":1}"""u8.ToArray(), new IPEndPoint(target, NodeNames.FinderPort), token);
+        }
+        catch (SocketException)
+        {
+            // No network to ask on (no cable, no route): no shop answers.
+            return [];
+        }
+
         var answers = new List<ShopAnswer>();
         using var window = CancellationTokenSource.CreateLinkedTokenSource(token);
         window.CancelAfter(Listen);

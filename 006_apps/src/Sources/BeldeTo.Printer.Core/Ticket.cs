@@ -27,7 +27,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException
             or OverflowException or KeyNotFoundException or ArgumentException
-            or TimeZoneNotFoundException or InvalidTimeZoneException)
+            or TimeZoneNotFoundException or InvalidTimeZoneException or System.Security.SecurityException)
         {
             throw new PreparationException("RENDER_FAILED");
         }
