@@ -1,10 +1,10 @@
 // Stand-in for the WebView2 browser control (Microsoft.Web.WebView2), whose Edge runtime does not exist here: only
 // the members ShellForm uses. Navigate raises NavigationStarting (a cancelled navigation completes as OperationCanceled),
-// then WebResourceRequested for the document (its deferral and the Response it sets are honoured; otherwise the
-// control fetches the address itself, keeping cookies),
-// shows the page's text and links, or the status of a refused one, and raises NavigationCompleted. A response that is
-// not a page raises DownloadStarting and saves it where that leaves ResultFilePath. No script runs: a link with a
-// data-message attribute posts that message to WebMessageReceived, as the page's script would.
+// then WebResourceRequested for the document (its deferral and the Response it sets are honoured; otherwise the control
+// fetches the address itself, keeping cookies), shows the page's text and links, or the status of a refused one, and
+// raises NavigationCompleted. A response that is not a page raises DownloadStarting and saves it where that leaves
+// ResultFilePath. No script runs: a link with a data-message attribute posts that message to WebMessageReceived, as
+// the page's script would.
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;

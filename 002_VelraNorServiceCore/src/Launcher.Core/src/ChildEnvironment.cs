@@ -10,11 +10,14 @@ public static class ChildEnvironment
         string nodeRuntime,
         bool windows)
     {
-        var result = new Dictionary<string, string>(environment,
-            windows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+        var result = new Dictionary<string, string>(environment, Names(windows));
         result["PATH"] = result.TryGetValue("PATH", out var path) && path.Length > 0
             ? nodeRuntime + (windows ? ";" : ":") + path
             : nodeRuntime;
         return result;
     }
+
+    /// <summary>How variable names compare: without case on Windows, exactly elsewhere.</summary>
+    public static StringComparer Names(bool windows) =>
+        windows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
 }

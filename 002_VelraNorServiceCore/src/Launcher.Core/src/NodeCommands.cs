@@ -12,7 +12,7 @@ public static class NodeCommands
         string databaseUrl,
         IReadOnlyDictionary<string, string> environment)
     {
-        var settings = new Dictionary<string, string>(environment, install.Windows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)
+        var settings = new Dictionary<string, string>(environment, ChildEnvironment.Names(install.Windows))
         {
             ["NODE_ACTION"] = "init",
             ["DATABASE_URL"] = databaseUrl,

@@ -469,7 +469,7 @@ public sealed class NodeSetup
         try
         {
             log.Write("Creating the application role and database.");
-            var psqlEnvironment = new Dictionary<string, string>(environment, install.Windows ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)
+            var psqlEnvironment = new Dictionary<string, string>(environment, ChildEnvironment.Names(install.Windows))
             {
                 ["PGPASSWORD"] = superuserPassword,
                 ["PGCONNECT_TIMEOUT"] = "10",

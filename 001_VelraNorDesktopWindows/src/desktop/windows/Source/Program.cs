@@ -116,17 +116,7 @@ static class Program
         using (var identity = WindowsIdentity.GetCurrent())
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
             {
-                // Elsewhere there is no elevation: the same user would start this again, and again.
-                if (Environment.OSVersion.Platform != PlatformID.Win32NT) { show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning); return; }
-                try
-                {
-                    var start = new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath)
-                    { UseShellExecute = true, Verb = "runas" };
-                    start.ArgumentList.Add("--reset-owner-password");
-                    System.Diagnostics.Process.Start(start)?.Dispose();
-                }
-                catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { }
-                catch (Exception) { show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning); }
+                Elevate("--reset-owner-password", () => show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning));
                 return;
             }
         var maintenance = Maintenance();
