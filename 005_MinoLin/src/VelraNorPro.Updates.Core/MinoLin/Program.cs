@@ -13,7 +13,7 @@ internal class Program
             {
                 case ["trust", var trustPath]:
                 {
-                    var trust = read<UpdateTrust>(trustPath, 32_000, "trust-invalid");
+                    var trust = Read<UpdateTrust>(trustPath, 32_000, RejectReason.TrustInvalid);
                     ReleasePolicy.ValidateTrust(trust);
                     Console.WriteLine(JsonSerializer.Serialize(
                         new
@@ -27,28 +27,28 @@ internal class Program
                 }
                 case ["feed", var trustPath, var feedPath]:
                 {
-                    var trust = read<UpdateTrust>(trustPath, 32_000, "trust-invalid");
+                    var trust = Read<UpdateTrust>(trustPath, 32_000, RejectReason.TrustInvalid);
                     var feed = File.Exists(feedPath)
-                        ? read<FeedOverride>(feedPath, 4_000, "feed-invalid")
+                        ? Read<FeedOverride>(feedPath, 4_000, RejectReason.FeedInvalid)
                         : null;
                     Console.WriteLine(JsonSerializer.Serialize(new { ManifestUrl = ReleasePolicy.ManifestUrl(trust, feed) }, ReleasePolicy.Json));
                     return 0;
                 }
-                case ["verify", var trustPath, var feedPath, var manifestPath, var buildValue, var processValue, .. var packagePath]
-                    when packagePath.Length <= 1:
+                case ["verify", var trustPath, var feedUrl, var manifestPath, var installedVersion, var kind, .. var packagePaths]
+                    when packagePaths.Length <= 1:
                 {
-                    var trust = read<UpdateTrust>(trustPath, 32_000, "trust-invalid");
-                    var manifest = read<SignedRelease>(manifestPath, 64_000, "manifest-invalid");
+                    var trust = Read<UpdateTrust>(trustPath, 32_000, RejectReason.TrustInvalid);
+                    var manifest = Read<SignedRelease>(manifestPath, 64_000, RejectReason.ManifestInvalid);
                     var offer = ReleasePolicy.Verify(
                         trust,
-                        feedPath,
+                        feedUrl,
                         manifest,
-                        buildValue,
-                        processValue,
+                        installedVersion,
+                        kind,
                         DateTimeOffset.UtcNow);
-                    if (packagePath is [{ } selectedPackage])
+                    if (packagePaths is [{ } packagePath])
                     {
-                        using var package = File.OpenRead(selectedPackage);
+                        using var package = File.OpenRead(packagePath);
                         ReleasePolicy.VerifyPackage(offer, package);
                     }
 
@@ -60,7 +60,7 @@ internal class Program
         catch (UpdateRejectedException ex)
         {
             Console.WriteLine(JsonSerializer.Serialize(new { Status = ex.Reason }, ReleasePolicy.Json));
-            return ex.Reason == "not-newer" ? 3 : 1;
+            return ex.Reason == RejectReason.NotNewer ? 3 : 1;
         }
         catch (ArgumentException)
         {
@@ -68,14 +68,14 @@ internal class Program
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Console.WriteLine(JsonSerializer.Serialize(new { Status = "unreadable" }, ReleasePolicy.Json));
+            Console.WriteLine(JsonSerializer.Serialize(new { Status = RejectReason.Unreadable }, ReleasePolicy.Json));
             return 1;
         }
 
         return 2;
     }
 
-    internal static T read<T>(string path, long limit, string reason)
+    internal static T Read<T>(string path, long limit, string reason)
     {
         if (new FileInfo(path).Length > limit)
         {
