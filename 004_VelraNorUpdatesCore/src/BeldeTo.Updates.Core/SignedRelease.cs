@@ -2,9 +2,9 @@ using System;
 
 namespace VelraNor.Updates.Core;
 
-/// <summary>A Canonical-JSON release payload with an Ed25519 signature.</summary>
+/// <summary>A Canonical-JSON release payload with an RSA-PSS signature.</summary>
 /// <param name="Payload">UTF-8 Canonical-JSON payload.</param>
-/// <param name="Signature">Base64 Ed25519 signature over <see cref="Payload"/>.</param>
+/// <param name="Signature">Base64 RSA-PSS (SHA-256) signature over <see cref="Payload"/>.</param>
 public sealed record SignedRelease(string Payload, string Signature);
 
 /// <summary>HTTPS package location plus integrity metadata.</summary>

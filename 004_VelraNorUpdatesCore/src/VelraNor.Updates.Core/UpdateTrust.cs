@@ -6,7 +6,7 @@ namespace VelraNor.Updates.Core;
 /// </summary>
 /// <param name="Channel">Named release channel such as stable.</param>
 /// <param name="ManifestUrl">HTTPS URL of the signed manifest feed.</param>
-/// <param name="PublicKeyPem">Trusted Ed25519 public key in PEM form.</param>
+/// <param name="PublicKeyPem">Trusted RSA public key in PEM form.</param>
 /// <param name="PublisherSha256">Executable signer certificate thumbprints.</param>
 public sealed record UpdateTrust(
     string Channel,
