@@ -41,8 +41,7 @@ public sealed class OriginPolicy
         if (AllowsNavigation(address)) return true;
         if (address.StartsWith("blob:", StringComparison.Ordinal))
         {
-            address = address[5..];
-            return AllowsNavigation(address);
+            return AllowsNavigation(address[5..]);
         }
         if (address.StartsWith("data:image/png;base64,", StringComparison.Ordinal) ||
             address.StartsWith("data:image/jpeg;base64,", StringComparison.Ordinal)) return true;

@@ -55,7 +55,7 @@ public static partial class Relauncher
               return (([DateTime]::UtcNow - $start).TotalMinutes -ge {{(int)TakenWithin.TotalMinutes}})
             }
             function Open-App {
-              if (-not @(Get-Process -Name {{"BeldeTo"}} -ErrorAction SilentlyContinue | Where-Object { $_.SessionId -eq $session }).Count) {
+              if (-not @(Get-Process -Name {{ShellNames.Process}} -ErrorAction SilentlyContinue | Where-Object { $_.SessionId -eq $session }).Count) {
                 Start-Process -FilePath $app -WorkingDirectory (Split-Path -Parent $app)
               }
             }
@@ -66,11 +66,11 @@ public static partial class Relauncher
               Add-Type -AssemblyName System.Windows.Forms, System.Drawing
               $form = New-Object System.Windows.Forms.Form
               $form.FormBorderStyle = 'None'; $form.WindowState = 'Maximized'; $form.TopMost = $true; $form.ShowInTaskbar = $true
-              $form.Text = '{{"BeldeTo"}}'; $form.BackColor = [System.Drawing.Color]::FromArgb(17, 24, 39)
+              $form.Text = '{{ShellText.ProductName}}'; $form.BackColor = [System.Drawing.Color]::FromArgb(17, 24, 39)
               $label = New-Object System.Windows.Forms.Label
               $label.Dock = 'Fill'; $label.TextAlign = 'MiddleCenter'; $label.ForeColor = [System.Drawing.Color]::White
               $label.Font = New-Object System.Drawing.Font('Segoe UI', 20)
-              $label.Text = "Updating {{"BeldeTo"}}`n`nIt opens again by itself in a few minutes.`nDo not turn off the PC."
+              $label.Text = "Updating {{ShellText.ProductName}}`n`nIt opens again by itself in a few minutes.`nDo not turn off the PC."
               $form.Controls.Add($label)
             } catch { $form = $null }
             if ($form) {
@@ -80,7 +80,7 @@ public static partial class Relauncher
                 try {
                   if ($null -eq $script:opened) {
                     if (Test-Done) { Open-App; $script:opened = [DateTime]::UtcNow }
-                  } elseif (@(Get-Process -Name {{"BeldeTo"}} -ErrorAction SilentlyContinue | Where-Object { $_.SessionId -eq $session -and $_.MainWindowHandle -ne 0 }).Count -or
+                  } elseif (@(Get-Process -Name {{ShellNames.Process}} -ErrorAction SilentlyContinue | Where-Object { $_.SessionId -eq $session -and $_.MainWindowHandle -ne 0 }).Count -or
                             ([DateTime]::UtcNow - $script:opened).TotalSeconds -ge 30) {
                     $timer.Stop(); $form.Close()
                   }

@@ -28,14 +28,14 @@ public sealed record DesktopSettings(int SchemaVersion, string Server, string? K
         {
             var file = new FileInfo(path);
             if (!file.Exists || file.Length > 4096 || !trusted(path)) return null;
-            var rule = JsonSerializer.Deserialize<DesktopSettings>(File.ReadAllBytes(path), Json);
-            if (rule is not { SchemaVersion: 1 }) return null;
-            if (rule.KeyPin is not null && !NodeService.Core.KeyPin.IsPin(rule.KeyPin)) return null;
-            return rule with { Server = new OriginPolicy(rule.Server).Origin.AbsoluteUri };
+            var defaults = JsonSerializer.Deserialize<DesktopSettings>(File.ReadAllBytes(path), Json);
+            if (defaults is not { SchemaVersion: 1 }) return null;
+            if (defaults.KeyPin is not null && !NodeService.Core.KeyPin.IsPin(defaults.KeyPin)) return null;
+            return defaults with { Server = new OriginPolicy(defaults.Server).Origin.AbsoluteUri };
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
         {
-            return null; // 規則が読めないなら、いないのと同じ
+            return null; // Defaults that cannot be read count as none.
         }
     }
     public void Save(string directory)
