@@ -53,7 +53,7 @@ internal sealed partial class ShellForm : Form {
     private int recoveryNotices;
     private const int RecoveryRepeats = 9;
 
-    public ShellForm(string directory, DesktopSettings settings, bool create, Func<string?> readPcCredential, Func<bool> shopKnown) {
+    public ShellForm(string directory, DesktopSettings settings, bool createBusiness, Func<string?> readPcCredential, Func<bool> shopKnown) {
         this.directory = directory;
         policy = new OriginPolicy(settings.Server);
         keyPin = settings.KeyPin;
@@ -61,7 +61,7 @@ internal sealed partial class ShellForm : Form {
         this.shopKnown = shopKnown;
         health = new(ServerKey.Handler(keyPin)) { Timeout = TimeSpan.FromSeconds(5), MaxResponseContentBufferSize = 16 * 1024 };
         documents = new(ServerKey.Handler(keyPin)) { Timeout = TimeSpan.FromSeconds(15), MaxResponseContentBufferSize = 8 * 1024 * 1024 };
-        Text = "BeldeTo";
+        Text = ShellText.ProductName;
         AutoScaleMode = AutoScaleMode.Dpi;
         FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Maximized;
         status.Text = text[ShellString.Loading];
@@ -85,7 +85,7 @@ internal sealed partial class ShellForm : Form {
             if (notice is not null) noticeUntil = DateTimeOffset.UtcNow.AddSeconds(15);
             RefreshUpdate();
             updateTimer.Start();
-            await Initialize(create);
+            await Initialize(createBusiness);
         };
         Activated += async (_, _) => await NotifyRecovery();
         healthTimer.Tick += async (_, _) => await ProbeHealth();
@@ -102,7 +102,7 @@ internal sealed partial class ShellForm : Form {
         };
     }
 
-    private async Task Initialize(bool create) {
+    private async Task Initialize(bool createBusiness) {
         if (initializing || closed) return;
         initializing = true;
         initialized = false;
@@ -119,9 +119,7 @@ internal sealed partial class ShellForm : Form {
             var profile = Path.Combine(directory, "Profiles", policy.ProfileKey);
             var options = new CoreWebView2EnvironmentOptions(null, null, null, false, null) {
                 AllowSingleSignOnUsingOSPrimaryAccount = false,
-                AdditionalBrowserArguments =
-                    "--autoplay-policy=no-user-gesture-required --disable-background-timer-throttling " +
-                    "--disable-renderer-backgrounding --disable-backgrounding-occluded-windows"
+                AdditionalBrowserArguments = BrowserOptions.AdditionalArguments
             };
             var environment = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: profile, options);
             await web.EnsureCoreWebView2Async(environment);
@@ -136,11 +134,11 @@ internal sealed partial class ShellForm : Form {
             core.Profile.IsPasswordAutosaveEnabled = false;
             core.Profile.IsGeneralAutofillEnabled = false;
             core.WebMessageReceived += (_, args) => {
-                string? document = null;
-                try { document = args.TryGetWebMessageAsString(); }
+                string? message = null;
+                try { message = args.TryGetWebMessageAsString(); }
                 catch (ArgumentException) { }
-                if (ShellBridge.IsInstallRequest(policy, args.Source, document)) BeginInvoke(() => _ = InstallFromPage());
-                else if (ShellBridge.IsJoinRequest(policy, args.Source, document)) BeginInvoke(() => _ = JoinAgain());
+                if (ShellBridge.IsInstallRequest(policy, args.Source, message)) BeginInvoke(() => _ = InstallFromPage());
+                else if (ShellBridge.IsJoinRequest(policy, args.Source, message)) BeginInvoke(() => _ = JoinAgain());
             };
             core.NavigationStarting += (_, args) => {
                 if (!policy.AllowsNavigation(args.Uri)) { args.Cancel = true; status.Text = text[ShellString.LinkBlocked]; }
@@ -189,7 +187,7 @@ internal sealed partial class ShellForm : Form {
             initialized = true;
             pageFailed = false;
             healthTimer.Start();
-            core.Navigate(policy.Start(create).AbsoluteUri);
+            core.Navigate(policy.Start(createBusiness).AbsoluteUri);
         } catch (Exception ex) {
             browserFailed = true;
             ShowRetry(true);
@@ -244,12 +242,12 @@ internal sealed partial class ShellForm : Form {
     private async Task JoinAgain() {
         if (closed || !initialized) return;
         var startInfo = new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = true, Verb = "runas" };
-        startInfo.ArgumentList.Add("--ask-to-join-again");
+        startInfo.ArgumentList.Add(JoinShop.AskArgument);
         try {
-            using var asking = Process.Start(startInfo);
-            if (asking is null) return;
-            await asking.WaitForExitAsync();
-            if (asking.ExitCode != 0) { Message(text[ShellString.JoinAgainFailed], MessageBoxIcon.Warning); return; }
+            using var askProcess = Process.Start(startInfo);
+            if (askProcess is null) return;
+            await askProcess.WaitForExitAsync();
+            if (askProcess.ExitCode != 0) { Message(text[ShellString.JoinAgainFailed], MessageBoxIcon.Warning); return; }
         } catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) {
             return;
         } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) {
@@ -304,7 +302,7 @@ internal sealed partial class ShellForm : Form {
     }
 
     private DialogResult Message(string message, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxButtons buttons = MessageBoxButtons.OK, string? caption = null)
-        => MessageBox.Show(this, message, caption ?? "BeldeTo", buttons, icon, MessageBoxDefaultButton.Button1,
+        => MessageBox.Show(this, message, caption ?? ShellText.ProductName, buttons, icon, MessageBoxDefaultButton.Button1,
             text.RightToLeft ? MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign : 0);
 
     private void SyncStrip() {
@@ -361,7 +359,7 @@ internal sealed partial class ShellForm : Form {
                 if (channel is null) { Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning); break; }
                 manualSince = DateTimeOffset.UtcNow;
                 RefreshUpdate();
-                if (!await ShellUpdates.RunTask("BeldeToUpdate")) {
+                if (!await ShellUpdates.RunTask(ShellNames.CheckTask)) {
                     manualSince = null;
                     RefreshUpdate();
                     Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning);
@@ -384,7 +382,7 @@ internal sealed partial class ShellForm : Form {
         forcedSince = DateTimeOffset.UtcNow;
         forcedAsks = ask;
         RefreshUpdate();
-        if (!await ShellUpdates.RunTask("BeldeToUpdate")) {
+        if (!await ShellUpdates.RunTask(ShellNames.CheckTask)) {
             forcedSince = null;
             RefreshUpdate();
             Message(text[ShellString.UpdatesUnavailable], MessageBoxIcon.Warning);

@@ -1,10 +1,5 @@
-using System.Drawing;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text;
-using System.Text.Json;
 using VelraNor.Desktop.Core;
-using Microsoft.Web.WebView2.Core;
 
 namespace VelraNor.Desktop.Windows;
 
@@ -111,8 +106,7 @@ internal sealed class OwnerPasswordForm : Form
     private async Task LoadOwners()
     {
         status.Text = text[ShellString.ResetOwnerLoading];
-        string? raw = await Task.Run(() => RunNodeService("owners", ""));
-        var listed = OwnerReset.Parse(raw);
+        var listed = OwnerReset.Parse(await Task.Run(() => RunNodeService("owners", "")));
         if (listed.Result != "OK")
         {
             status.Text = text[OwnerReset.ListProblem(listed.Result)];

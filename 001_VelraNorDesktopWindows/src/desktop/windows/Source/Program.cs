@@ -13,24 +13,24 @@ static class Program
         ApplicationConfiguration.Initialize();
         var text = ShellText.For(CultureInfo.CurrentUICulture);
         void ShowMessage(string message, MessageBoxIcon icon = MessageBoxIcon.None) =>
-            MessageBox.Show(message, "BeldeTo", MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1,
+            MessageBox.Show(message, ShellText.ProductName, MessageBoxButtons.OK, icon, MessageBoxDefaultButton.Button1,
                 text.RightToLeft ? MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading : 0);
-        if (args is [ "--reset-owner-password" ])
+        if (args is [ OwnerReset.Argument ])
         {
             ResetOwnerPassword(text, ShowMessage);
             return;
         }
-        if (args is [ "--join-shop-again" ])
+        if (args is [ JoinShop.Argument ])
         {
             JoinShopAgain(text, ShowMessage);
             return;
         }
-        if (args is [ "--remove-pc" ])
+        if (args is [ RemovePc.Argument ])
         {
             RemoveAPc(text, ShowMessage);
             return;
         }
-        if (args is [ "--ask-to-join-again" ])
+        if (args is [ JoinShop.AskArgument ])
         {
             Environment.ExitCode = AskToJoinAgain();
             return;
@@ -116,11 +116,10 @@ static class Program
         using (var identity = WindowsIdentity.GetCurrent())
             if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
             {
-                Elevate("--reset-owner-password", () => show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning));
+                Elevate(OwnerReset.Argument, () => show(text[ShellString.ResetOwnerNeedsAdministrator], MessageBoxIcon.Warning));
                 return;
             }
-        var maintenance = Maintenance();
-        if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
+        if (Maintenance() is { } block) { show(text[block], MessageBoxIcon.Information); return; }
         var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
         if(!File.Exists(node))
         {
@@ -153,9 +152,8 @@ static class Program
 
     static void RemoveAPc(ShellText text, Action<string, MessageBoxIcon> show)
     {
-        if (!Elevated()) { Elevate("--remove-pc", () => show(text[ShellString.RemovePcNeedsAdministrator], MessageBoxIcon.Warning)); return; }
-        var maintenance = Maintenance();
-        if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
+        if (!Elevated()) { Elevate(RemovePc.Argument, () => show(text[ShellString.RemovePcNeedsAdministrator], MessageBoxIcon.Warning)); return; }
+        if (Maintenance() is { } block) { show(text[block], MessageBoxIcon.Information); return; }
         var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
         if (!File.Exists(node)) { show(text[ShellString.RemovePcFailed], MessageBoxIcon.Error); return; }
         Application.Run(new RemovePcForm(text, node));
@@ -165,11 +163,10 @@ static class Program
     {
         if (!Elevated())
         {
-            Elevate("--join-shop-again", () => show(text[ShellString.JoinAgainNeedsAdministrator], MessageBoxIcon.Warning));
+            Elevate(JoinShop.Argument, () => show(text[ShellString.JoinAgainNeedsAdministrator], MessageBoxIcon.Warning));
             return;
         }
-        var maintenance = Maintenance();
-        if (maintenance is { } block) { show(text[block], MessageBoxIcon.Information); return; }
+        if (Maintenance() is { } block) { show(text[block], MessageBoxIcon.Information); return; }
         var node = OwnerReset.NodeServicePath(AppContext.BaseDirectory);
         if (!File.Exists(node))
         {
@@ -243,7 +240,7 @@ static class Program
         catch (UnauthorizedAccessException) { return ShellString.AppSetupRunning; }
         try
         {
-            if (Mutex.TryOpenExisting("Global\\VelraNor.Update", out var update))
+            if (Mutex.TryOpenExisting(Relauncher.MaintenanceMutex, out var update))
                 using (update)
                 {
                     var owned = false;
