@@ -38,16 +38,16 @@ public static class HostsFile
             var separator = index < lines.Length - 1 ? "\n" : "";
             var body = line.TrimEnd('\r');
             var comment = body.IndexOf('#');
-            var target = (comment < 0 ? body : body[..comment]).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            var fields = (comment < 0 ? body : body[..comment]).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             // With no match to remove there is nothing to preserve differently; copy the line and its exact ending.
-            if (target.Length < 2 || !target.Skip(1).Contains(name, StringComparer.OrdinalIgnoreCase))
+            if (fields.Length < 2 || !fields.Skip(1).Contains(name, StringComparer.OrdinalIgnoreCase))
             {
                 output.Append(line).Append(separator);
                 continue;
             }
-            var kept = target.Skip(1).Where(word => !word.Equals(name, StringComparison.OrdinalIgnoreCase))
+            var kept = fields.Skip(1).Where(word => !word.Equals(name, StringComparison.OrdinalIgnoreCase))
                 .ToArray();
-            if (kept.Length > 0) output.Append(target[0]).Append(' ').AppendJoin(' ', kept)
+            if (kept.Length > 0) output.Append(fields[0]).Append(' ').AppendJoin(' ', kept)
                 .Append(comment < 0 ? "" : " " + body[comment..]).Append(line.EndsWith('\r') ? "\r" : "").Append(separator);
         }
         return output.ToString();
@@ -56,9 +56,8 @@ public static class HostsFile
     /// <summary>The address the name is bound to, or none.</summary>
     public static string? Address(string text, string name)
     {
-        foreach (var raw in text.Split('\n'))
+        foreach (var line in text.Split('\n'))
         {
-            var line = raw;
             var comment = line.IndexOf('#');
             var fields = (comment < 0 ? line : line[..comment]).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             if (fields.Length >= 2 && fields.Skip(1).Contains(name, StringComparer.OrdinalIgnoreCase)) return fields[0];

@@ -14,9 +14,9 @@ public sealed partial record MigrationFailure(string Code, string? Name)
         string? code = null, name = null;
         foreach (var line in output)
         {
-            code ??= ErrorCode().Match(line) is { Success: true } code1 ? code1.Groups[1].Value : null;
-            name ??= StartedFailed().Match(line) is { Success: true } name1 ? name1.Groups[1].Value : null;
-            name ??= NamedLine().Match(line) is { Success: true } name2 ? name2.Groups[1].Value : null;
+            code ??= ErrorCode().Match(line) is { Success: true } codeMatch ? codeMatch.Groups[1].Value : null;
+            name ??= StartedFailed().Match(line) is { Success: true } startedMatch ? startedMatch.Groups[1].Value : null;
+            name ??= NamedLine().Match(line) is { Success: true } namedMatch ? namedMatch.Groups[1].Value : null;
         }
 
         // Only P3009 and P3018 are failed-migration verdicts; any other code is not this kind of failure.

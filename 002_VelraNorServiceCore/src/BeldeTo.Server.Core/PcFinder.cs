@@ -190,7 +190,7 @@ public sealed class PcFinder
 
         if (Take(ref joinAgain) && pending is null && enrolled?.Address is { } seen)
         {
-            pending = Begin(enrolled!.Pin, seen, "");
+            pending = Begin(enrolled.Pin, seen, "");
         }
 
         // Once this PC has a server it keeps testing it, even when nobody is watching.
@@ -446,7 +446,7 @@ public sealed class PcFinder
         Save(data.PcCredential, System.Text.Encoding.UTF8.GetBytes(pending.Credential));
         WriteFile(data.PrinterPairing, PrinterPairing.Content(agentSecret, pending.Pin, pcId));
         WriteFile(data.PcServerAddress, pending.Address + "\n");
-        if (HostsFile.Set(platform.HostsFile, "pos.internal", pending.Address)) { platform.NameChanged(); }
+        if (HostsFile.Set(platform.HostsFile, NodeNames.ShopName, pending.Address)) { platform.NameChanged(); }
 
         if (pending.ShopName.Length > 0)
         {
@@ -524,7 +524,7 @@ public sealed class PcFinder
 
     private void Point(IPAddress address)
     {
-        if (HostsFile.Set(platform.HostsFile, "pos.internal", address.ToString()))
+        if (HostsFile.Set(platform.HostsFile, NodeNames.ShopName, address.ToString()))
         {
             platform.NameChanged();
         }
@@ -580,7 +580,7 @@ public sealed class PcFinder
         File.Delete(data.PcShopName);
         File.Delete(data.PcDeclined);
         File.Delete(data.PrinterPairing);
-        HostsFile.Remove(platform.HostsFile, "pos.internal");
+        HostsFile.Remove(platform.HostsFile, NodeNames.ShopName);
         platform.NameChanged();
         File.WriteAllText(data.DesktopDefaults, "{\"schemaVersion\":1}\n", new System.Text.UTF8Encoding());
         platform.OwnByAdministrators(data.DesktopDefaults);

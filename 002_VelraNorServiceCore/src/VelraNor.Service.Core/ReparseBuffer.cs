@@ -30,25 +30,25 @@ public static partial class ReparseBuffer
         }
 
         var tag = BitConverter.ToUInt32(buffer);
-        var answerAt = tag switch
+        var namesAt = tag switch
         {
             MountPoint => 16,
             SymbolicLink => 20,
             _ => -1,
         };
-        if (answerAt < 0 || buffer.Length < answerAt)
+        if (namesAt < 0 || buffer.Length < namesAt)
         {
             return null;
         }
 
-        var length = BitConverter.ToUInt16(buffer[8..]);
-        var machineLength = BitConverter.ToUInt16(buffer[10..]);
-        if (length % 2 != 0 || machineLength % 2 != 0 || answerAt + length + machineLength > buffer.Length)
+        var nameOffset = BitConverter.ToUInt16(buffer[8..]);
+        var nameLength = BitConverter.ToUInt16(buffer[10..]);
+        if (nameOffset % 2 != 0 || nameLength % 2 != 0 || namesAt + nameOffset + nameLength > buffer.Length)
         {
             return null;
         }
 
-        var target = Encoding.Unicode.GetString(buffer.Slice(answerAt + length, machineLength));
+        var target = Encoding.Unicode.GetString(buffer.Slice(namesAt + nameOffset, nameLength));
         return (tag, target);
     }
 

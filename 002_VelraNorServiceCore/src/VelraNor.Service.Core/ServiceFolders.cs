@@ -35,10 +35,10 @@ public static class ServiceFolders
         var degraded = new List<string>();
         foreach (var path in Paths(data))
         {
-            var log = path == data.Logs;
-            if (!Look(path, platform, note, log))
+            var isLogs = path == data.Logs;
+            if (!Look(path, platform, note, isLogs))
             {
-                if (log)
+                if (isLogs)
                 {
                     refuse = true;
                 }

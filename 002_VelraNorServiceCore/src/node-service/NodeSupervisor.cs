@@ -101,7 +101,7 @@ public sealed class NodeSupervisor
         {
             log.Write("A restore of this shop has not finished, so nothing is migrated and the shop API is not started. " +
                 "Run Manage-Service.ps1 -Action Restore again, or -Action RestoreGiveUp.");
-            State?.Invoke("RESTORE_IN_PROGRESS");
+            State?.Invoke(NodeState.RestoreInProgress);
             while (RestoreInProgress())
             {
                 try { await Delay(RestorePoll, stop); }
@@ -110,7 +110,7 @@ public sealed class NodeSupervisor
             log.Write("The restore's marker is gone.");
         }
 
-        State?.Invoke("STARTING");
+        State?.Invoke(NodeState.Starting);
 
         if (await WaitForDatabase(stop) is { } waiting) return waiting;
 
@@ -129,12 +129,12 @@ public sealed class NodeSupervisor
                 log.Write($"Migration {failure.Name ?? "(unnamed)"} did not finish earlier (P3009). It cannot pass by itself: an administrator checks it with " +
                           $"\"BeldeToServer.exe migrate-status\", repairs what it left if anything, then runs \"BeldeToServer.exe migrate-resolve " +
                           $"--rolled-back <name>\" (or --applied). The shop API stays stopped until then; sales data is untouched.");
-                State?.Invoke(NodeState.Format("MIGRATION_FAILED", failure.Name));
+                State?.Invoke(NodeState.Format(NodeState.MigrationFailed, failure.Name));
             }
             else
             {
                 log.Write($"Migrations failed (exit code {migration.ExitCode}{(failure == null ? "" : ", " + failure.Code + " " + failure.Name)}). The shop API was not started; Windows will retry the service.");
-                State?.Invoke(failure == null ? "STARTING" : NodeState.Format("MIGRATION_FAILED", failure.Name));
+                State?.Invoke(failure == null ? NodeState.Starting : NodeState.Format(NodeState.MigrationFailed, failure.Name));
             }
             return SupervisorExit.MigrationFailed;
         }
@@ -149,7 +149,7 @@ public sealed class NodeSupervisor
             // runs; a change restarts this one attempt alone.
             using var watching = CancellationTokenSource.CreateLinkedTokenSource(stop);
             var watcher = WatchDatabase(DatabaseIdentity?.Invoke(), restart, watching.Token);
-            State?.Invoke("RUNNING");
+            State?.Invoke(NodeState.Running);
             var outcome = await Run(api, "api", stop, restart.Token);
             await watching.CancelAsync();
             await watcher;
@@ -158,14 +158,14 @@ public sealed class NodeSupervisor
             {
                 // The database restarted, not the API failed: no backoff,
                 // only a fresh wait for the database.
-                State?.Invoke("STARTING");
+                State?.Invoke(NodeState.Starting);
                 if (await WaitForDatabase(stop) is { } again) return again;
                 continue;
             }
 
             var delay = backoff.Next(Now() - started);
             log.Write($"The shop API exited (exit code {outcome.ExitCode}). Restarting in {delay.TotalSeconds:0} s.");
-            State?.Invoke("STARTING");
+            State?.Invoke(NodeState.Starting);
             try { await Delay(delay, stop); }
             catch (OperationCanceledException) { return SupervisorExit.Stopped; }
             if (await WaitForDatabase(stop) is { } back) return back;
@@ -214,13 +214,13 @@ public sealed class NodeSupervisor
                     noted = true;
                     log.Write("The database did not accept connections in time. The shop API is not started; this service keeps trying" +
                               " to start the database, once a minute at most.");
-                    State?.Invoke("DATABASE_UNAVAILABLE");
+                    State?.Invoke(NodeState.DatabaseUnavailable);
                 }
             }
             else if (Now() >= deadline)
             {
                 log.Write("The database did not accept connections in time. The shop API was not started; Windows will retry the service.");
-                State?.Invoke("DATABASE_UNAVAILABLE");
+                State?.Invoke(NodeState.DatabaseUnavailable);
                 return SupervisorExit.DatabaseUnavailable;
             }
 

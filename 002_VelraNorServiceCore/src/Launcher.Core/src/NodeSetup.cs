@@ -34,7 +34,7 @@ public sealed class NodeSetup
         => JsonSerializer.Serialize(new
                {
                    schemaVersion = 1,
-                   server = "https://pos.internal:47800",
+                   server = NodeNames.Origin,
                    keyPin,
                },
                PrinterPairing.Plain)
@@ -57,18 +57,18 @@ public sealed class NodeSetup
                 return;
             }
             var address = File.ReadAllText(data.PcServerAddress).Trim();
-            using var qz = JsonDocument.Parse(File.ReadAllText(data.DesktopDefaults));
+            using var defaults = JsonDocument.Parse(File.ReadAllText(data.DesktopDefaults));
             if (!System.Net.IPAddress.TryParse(address, out var ip)
                 || !PcJoin.IsLanAddress(ip)
-                || qz.RootElement.TryGetProperty("server", out var server) is false
+                || defaults.RootElement.TryGetProperty("server", out var server) is false
                    || server.GetString() is not { } origin
                    || !PcJoin.IsShopOrigin(origin))
             {
                 log.Write("This PC's enrollment does not say where its server is: the hosts entry was left as it is.");
                 return;
             }
-            HostsFile.Set(platform.HostsFile, "pos.internal", address);
-            log.Write($"Put back this PC's hosts entry for its server.");
+            HostsFile.Set(platform.HostsFile, NodeNames.ShopName, address);
+            log.Write("Put back this PC's hosts entry for its server.");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException
             or InvalidOperationException)
@@ -165,15 +165,14 @@ public sealed class NodeSetup
             }
             // Written every time: the desktop defaults carry the key PIN of
             // this PC's TLS key.
-            var tlsKey = File.ReadAllText(data.TlsKey);
-            var keyPin = KeyPin.OfPrivateKey(tlsKey);
+            var keyPin = KeyPin.OfPrivateKey(File.ReadAllText(data.TlsKey));
             WriteDesktopDefaults(DesktopDefaults(keyPin));
             // The printer agent's pairing secret, tied to the same key PIN.
             WritePrinterPairing(keyPin);
             // The fixed name that the desktop defaults' server value points
             // at, always this PC's own loopback address. A cashier PC
             // (RunCashier) gets its server's address instead.
-            HostsFile.Set(platform.HostsFile, "pos.internal", "127.0.0.1");
+            HostsFile.Set(platform.HostsFile, NodeNames.ShopName, NodeNames.Loopback);
             return SetupResult.Ready;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SystemException)
@@ -292,18 +291,18 @@ public sealed class NodeSetup
                 log.Write($"The data folder holds a database, but another account owns or links {string.Join(", ", findings)}. Nothing was used or changed; keep the data folder and contact support.");
                 return SetupResult.DataUntrusted;
             }
-            var set = $"{data.Root}.untrusted-{Now().ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}-"
+            var aside = $"{data.Root}.untrusted-{Now().ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}-"
                       + Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(2));
             try
             {
-                platform.Move(data.Root, set);
+                platform.Move(data.Root, aside);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 log.Write($"The data folder was made by another account ({string.Join(", ", findings)}) and another program holds it open, so it cannot be moved aside ({ex.GetType().Name}). Nothing was used. Restart the PC, then run setup again; if it happens again, contact support.");
                 return SetupResult.DataFolderLocked;
             }
-            log.Write($"The data folder was made by another account ({string.Join(", ", findings)}). It held no database and was moved to {set}; a new one is made.");
+            log.Write($"The data folder was made by another account ({string.Join(", ", findings)}). It held no database and was moved to {aside}; a new one is made.");
         }
         log.Write($"Another account kept making the data folder again while setup was making it ({RootAttempts} times). Nothing was used. Contact support.");
         return SetupResult.DataFolderContested;
@@ -415,8 +414,7 @@ public sealed class NodeSetup
         var passwordFile = Path.Combine(staging, "superuser.pw");
         var superuserPassword = DatabaseSetup.NewPassword();
         var environment = ChildEnvironment.Build(platform.Environment, install.NodeRuntime, install.Windows);
-        var secured = platform.Create(DataAccess.Staging(staging, platform.InstallingUser));
-        if (secured is not FolderCreation.Created)
+        if (platform.Create(DataAccess.Staging(staging, platform.InstallingUser)) is not FolderCreation.Created)
         {
             log.Write("A database setup folder with the same random name already exists. Run setup again.");
             return SetupResult.AccessFailed;
