@@ -36,7 +36,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
     /// coded failure. Throws freely on any malformed field (typed getters and explicit checks).</summary>
     private static Ticket Build(JsonElement payload)
     {
-        // Destructured once (Principle 3) so the printed ticket and the preview cannot drift.
+        // Destructured once so the printed ticket and the preview cannot drift.
         if (payload.GetProperty("schemaVersion").GetInt32() != 1
             || payload.GetProperty("openDrawer").ValueKind != JsonValueKind.False) throw new FormatException();
         string kind = Text(payload, "kind");
@@ -47,39 +47,39 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
         JsonElement business = receipt.GetProperty("business"), location = receipt.GetProperty("location");
         JsonElement order = payload.GetProperty("order");
         bool kitchen = kind == "KITCHEN";
-        // Domain invariants the CLIENT enforced (CHANGE-475/514): these silently corrupted money
-        // text, or a timezone lookup crashed the worker, when merely typed correctly (B-21/22).
+        // Domain invariants the CLIENT enforced: these silently corrupted money
+        // text, or a timezone lookup crashed the worker, when merely typed correctly.
         string currency = Text(order, "currency");
         if (currency.Length != 3 || currency.Any(c => c is < 'A' or > 'Z')) throw new FormatException();
         int scale = order.GetProperty("currencyScale").GetInt32();
         if (scale is < 0 or > 4) throw new FormatException();
-        var l = Labels.From(payload);          // order-local display language (CHANGE-524 — D-91)
+        var l = Labels.From(payload);          // order-local display language
         DateTimeOffset submitted = DateTimeOffset.Parse(Text(order, "submittedAt"),
                 CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),
             at = TimeZoneInfo.ConvertTime(submitted, TimeZoneInfo.FindSystemTimeZoneById(Text(location, "timezone")));
         string dateText = at.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         // Language-pure header: "ORDER"/"COMMANDE"/"طلب" plus the number — the business number
-        // is already globally unique (CHANGE-525 B-29); the old customer-facing prefix
+        // is already globally unique; the old customer-facing prefix
         // is dropped for staff copies.
         string header = l.Get("order", "Commande") + " #" + order.GetProperty("number").GetInt32().ToString(CultureInfo.InvariantCulture),
             type = l.OrderType(Text(order, "orderType")),
-            awayFrom = Optional(order, "tableName") is { Length: > 0 } ? Text(order, "tableName")
-                : Optional(order, "pagerNumber") is { Length: > 0 } pager
+            tableOrPager = Optional(order, "tableName") is { Length: > 0 } ? Text(order, "tableName")
+                : Optional(order, "pagerNumber") is { Length: > 0 }
                     ? l.Get("pager", "Bipeur") + " : " + Text(order, "pagerNumber") : null;
         JsonElement items = payload.GetProperty("items");
         // The order service bounds item count and per-unit modifier fan-out, so these numbers are
         // server-asserted already; re-deriving the bounds here makes the hardened renderer correct
-        // against malformed future payloads (CHANGE-514 L10).
+        // against malformed future payloads.
         if (items.ValueKind != JsonValueKind.Array || items.GetArrayLength() is < 1 or > 1_000) throw new FormatException();
         var rows = new List<TicketRow>();
-        if (payload.GetProperty("copy").GetBoolean())                    // previously dropped (B-21)
+        if (payload.GetProperty("copy").GetBoolean())                    // previously dropped
             rows.Add(TicketRow.Line(l.Get("copy", "*** COPIE ***"), TextSize.Large, true, true));
         if (kitchen)
         {
             rows.Add(TicketRow.Line(l.Get("kitchen", "BON CUISINE"), TextSize.Large, true, true));
             rows.Add(TicketRow.Line(header, TextSize.Huge, true, true));
             // Small room layout (258 px): type and detail on one line — no room-diagram rows.
-            rows.Add(TicketRow.Line(awayFrom is null ? type : type + " - " + awayFrom, TextSize.Title, true, true));
+            rows.Add(TicketRow.Line(tableOrPager is null ? type : type + " - " + tableOrPager, TextSize.Title, true, true));
             rows.Add(TicketRow.Line(dateText, TextSize.Small, false, true));
             rows.Add(TicketRow.Rule('='));
             foreach (JsonElement item in items.EnumerateArray())
@@ -88,7 +88,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
                 rows.Add(TicketRow.Line(quantity + " x " + Text(item, "name"), TextSize.Title, true, false));
                 foreach (string change in UnitChanges(item, quantity, l))
                     rows.Add(TicketRow.Line("   " + change, TextSize.Large, false, false));
-                // No per-line status markers on the kitchen ticket (CHANGE-525 B-25): a cook
+                // No per-line status markers on the kitchen ticket: a cook
                 // reads every line of a ticket that exists, and consumer delivery summaries are
                 // not a printed status workflow.
             }
@@ -97,7 +97,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
         else
         {
             // One centered block: business, address and contact lines — all
-            // centered, in a single flow (B-22/B-23).
+            // centered, in a single flow.
             rows.Add(TicketRow.Line(Text(business, "name"), TextSize.Huge, true, true));
             AddOptional(rows, business, "phone", TextSize.Large, true);
             AddOptional(rows, location, "address", TextSize.Normal, false);
@@ -117,7 +117,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
             string? phoneText = Optional(order, "phoneNumber") is { Length: > 0 }
                 ? l.Get("phone", "Telephone") + " : " + Text(order, "phoneNumber") : null;
             rows.Add(TicketRow.Pair(l.Get("type", "Type") + " : " + type,
-                awayFrom ?? phoneText ?? "", TextSize.Small, true));
+                tableOrPager ?? phoneText ?? "", TextSize.Small, true));
             string businessDate = Text(order, "businessDate");
             if (businessDate != at.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))
                 rows.Add(TicketRow.Line(l.Get("day", "Jour") + " : " + businessDate, TextSize.Small, false, false));
@@ -149,22 +149,22 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
             rows.Add(TicketRow.Pair(l.Get("total", "TOTAL"), Money(order, "total", scale) + " " + currency, TextSize.Title, true));
             rows.Add(TicketRow.Rule('-'));
             // The thank-you is language-pure — an unconfigured footer falls back to the
-            // message's own language (CHANGE-525 B-23); a configured footer stays verbatim.
-            rows.Add(TicketRow.Line(Optional(business, "receiptFooter") is { Length: > 0 } footer
+            // message's own language; a configured footer stays verbatim.
+            rows.Add(TicketRow.Line(Optional(business, "receiptFooter") is { Length: > 0 }
                 ? Text(business, "receiptFooter") : l.Get("thanks", "Thank you"),
                 TextSize.Normal, false, true));
-            // Functionally optional marketing QR row (CHANGE-529 T4): validated payload text;
+            // Functionally optional marketing QR row: validated payload text;
             // omitted when the link or code breaks a limit.
             if (ShopCode(payload) is { } shopCode)
-                rows.Add(TicketRow.Code(shopCode.Code, shopCode.Injected, l.Get("scanShop", "Scan to find us on VelraNor")));
+                rows.Add(TicketRow.Code(shopCode.Code, shopCode.Link, l.Get("scanShop", "Scan to find us on VelraNor")));
         }
-        // Size ceilings (adversarial review): the payload schema is editable, so an oversized
+        // Size ceilings: the payload schema is editable, so an oversized
         // list would balloon the preview and per-row render work — bounded after assembly.
         if (rows.Count > 10_000 || rows.Sum(row => row.Plain.Length) > 200_000) throw new FormatException();
         return new Ticket(rows, kitchen ? null : Optional(business, "logoDataUrl"), l.RightToLeft);
     }
     /// <summary>
-    /// SUMMARY and TEST run through this builder too (D-17/D-18): size ceilings and `RightToLeft`
+    /// SUMMARY and TEST run through this builder too: size ceilings and `RightToLeft`
     /// apply identically.
     /// </summary>
     private static Ticket CommandTicket(JsonElement payload, string kind)
@@ -189,7 +189,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
             Text(payload.GetProperty("requestedBy"), "name"), TextSize.Small, false);
         if (kind == "TEST")
         {
-            // Same domain rule as the server's command guard (CHANGE-466 §4.2): a test only
+            // Same domain rule as the server's command guard: a test only
             // proves the binding TargetFingerprint — money rules never apply to it.
             rows.Add(TicketRow.Pair(l.Get("printer", "Imprimante"), Text(payload.GetProperty("printer"), "name"),
                 TextSize.Normal, false));
@@ -228,18 +228,18 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
         return new Ticket(rows, Optional(business, "logoDataUrl"), l.RightToLeft);
     }
     /// <summary>
-    /// Receipt business-profile order-links QR row data (CHANGE-529 T4) — absent, malformed, or
+    /// Receipt business-profile order-links QR row data — absent, malformed, or
     /// too-large payload fields and unencodable text all omit the functionally optional row.
     /// </summary>
-    private static (QrCode Code, string Injected)? ShopCode(JsonElement payload)
+    private static (QrCode Code, string Link)? ShopCode(JsonElement payload)
     {
         try
         {
             if (!payload.TryGetProperty("shopLink", out var shop) || shop.ValueKind != JsonValueKind.String) return null;
-            string injected = shop.GetString() ?? "";
-            if (injected.Length is < 12 or > 400 || !injected.StartsWith("https://", StringComparison.Ordinal)
-                || injected.Any(c => c is < '!' or > '~')) return null; // https + printable ASCII proof, else omitted
-            return QrCode.Encode(Encoding.ASCII.GetBytes(injected), 1) is { } code ? (code, injected) : null;
+            string link = shop.GetString() ?? "";
+            if (link.Length is < 12 or > 400 || !link.StartsWith("https://", StringComparison.Ordinal)
+                || link.Any(c => c is < '!' or > '~')) return null; // https + printable ASCII proof, else omitted
+            return QrCode.Encode(Encoding.ASCII.GetBytes(link), 1) is { } code ? (code, link) : null;
         }
         catch (Exception ex) when (ex is not OutOfMemoryException) { return null; }
     }
@@ -262,14 +262,14 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
                 .Select(unit => unit.GetInt32()).ToArray();
             if (units.Length == 0 || units.Any(unit => unit < 0 || unit >= quantity) || units.Distinct().Count() != units.Length)
                 throw new FormatException();
-            string verb = Text(modifier, "modifierType") switch
+            string change = Text(modifier, "modifierType") switch
             {
                 "add" => "+ " + Text(modifier, "modifierName"),
                 "remove" => labels.Get("remove", "Sans") + " " + Text(modifier, "modifierName"),
                 _ => throw new FormatException(),
             };
             foreach (int unit in units)
-                (perUnit[unit] ??= new List<string>()).Add(verb);
+                (perUnit[unit] ??= new List<string>()).Add(change);
         }
         return Enumerable.Range(0, quantity).Where(unit => perUnit[unit] is not null)
             .GroupBy(unit => string.Join(", ", perUnit[unit]!))
@@ -298,7 +298,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
     /// <summary>
     /// A non-negative, exactly scale-fraction-digit money string, exactly as sent and
     /// printed — never recomputed with binary floating point. Shape validation; value range is
-    /// <c>Amount's</c> (the malformed-payload boundary, CHANGE-514 B-5).
+    /// <c>Amount's</c> (the malformed-payload boundary).
     /// </summary>
     private static string DecimalText(JsonElement element, string property, int scale)
     {
@@ -350,7 +350,7 @@ public sealed record Ticket(IReadOnlyList<TicketRow> Rows, string? LogoDataUrl,
         if (!string.IsNullOrEmpty(Optional(element, property))) rows.Add(TicketRow.Line(Text(element, property), size, bold, true));
     }
     /// <summary>The optional UI `receipt.labels` bundle (order's snapshotted locale); partial or
-    /// absent bundles fall back to French (CHANGE-524).</summary>
+    /// absent bundles fall back to French.</summary>
     private sealed record Labels(JsonElement? Source)
     {
         /// <summary>Right to left for `ar`; an unknown or absent language prints left to right.</summary>

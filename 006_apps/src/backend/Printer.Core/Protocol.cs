@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace VelraNor.PrinterAgent.Core;
 
 /// <summary>The agent's report of what could be observed about a print.</summary>

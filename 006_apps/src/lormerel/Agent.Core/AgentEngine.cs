@@ -1,5 +1,4 @@
 using System.IO;
-using VelraNor.PrinterAgent;
 
 namespace VelraNor.PrinterAgent.Core;
 

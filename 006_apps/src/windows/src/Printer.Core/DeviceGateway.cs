@@ -48,7 +48,7 @@ public sealed class DeviceGateway : IDeviceGateway, IPairingGateway, IDisposable
         {
             string code = "REQUEST_FAILED";
             try { using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync(token));
-                if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("error", out JsonElement e) && e.ValueKind == JsonValueKind.Object && e.TryGetProperty("code", out JsonElement c) && c.ValueKind == JsonValueKind.String) { string? value = c.GetString(); code = value is null || value.Length > 80 || !value.All(entry => char.IsAsciiLetterOrDigit(entry) || entry == '_') ? code : value; }
+                if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("error", out JsonElement error) && error.ValueKind == JsonValueKind.Object && error.TryGetProperty("code", out JsonElement errorCode) && errorCode.ValueKind == JsonValueKind.String) { string? value = errorCode.GetString(); code = value is null || value.Length > 80 || !value.All(entry => char.IsAsciiLetterOrDigit(entry) || entry == '_') ? code : value; }
             } catch (JsonException) { }
             TimeSpan? wait = response.Headers.RetryAfter?.Delta ?? (response.Headers.RetryAfter?.Date is { } retryDate ? retryDate - DateTimeOffset.UtcNow : null);
             throw new GatewayException((int)response.StatusCode, code, wait);

@@ -56,11 +56,11 @@ public static class DrawerCommand
     {
         try
         {
-            JsonElement p = lease.Payload;
-            DateTimeOffset requestedAt = DateTimeOffset.Parse(p.GetProperty("requestedAt").GetString()!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            DateTimeOffset expiresAt = DateTimeOffset.Parse(p.GetProperty("expiresAt").GetString()!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            if (p.GetProperty("schemaVersion").GetInt32() != 1 || p.GetProperty("kind").GetString() != "DRAWER" ||
-                p.GetProperty("openDrawer").ValueKind != JsonValueKind.True || expiresAt != lease.ExpiresAt || expiresAt <= requestedAt ||
+            JsonElement payload = lease.Payload;
+            DateTimeOffset requestedAt = DateTimeOffset.Parse(payload.GetProperty("requestedAt").GetString()!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            DateTimeOffset expiresAt = DateTimeOffset.Parse(payload.GetProperty("expiresAt").GetString()!, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            if (payload.GetProperty("schemaVersion").GetInt32() != 1 || payload.GetProperty("kind").GetString() != "DRAWER" ||
+                payload.GetProperty("openDrawer").ValueKind != JsonValueKind.True || expiresAt != lease.ExpiresAt || expiresAt <= requestedAt ||
                 expiresAt - requestedAt > TimeSpan.FromSeconds(30) || lease.LeaseUntil > expiresAt || lease.LeaseMs > 30_000) throw new FormatException();
         }
         catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException or FormatException or ArgumentException)
