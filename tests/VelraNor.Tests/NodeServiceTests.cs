@@ -89,6 +89,10 @@ public sealed class NodeServiceTests : IDisposable
         Assert.Null(HostsFile.Address(File.ReadAllText(hosts), "pos.internal"));
         Assert.Equal("a\n", HostsFile.Without("a\n1.2.3.4 pos.internal\n", "pos.internal"));
 
+        File.WriteAllText(hosts, "10.0.0.5 pos.internal files\r\n127.0.0.1 localhost\r\n");
+        Assert.False(HostsFile.Set(hosts, "pos.internal", "10.0.0.5"));
+        Assert.Equal("10.0.0.5 pos.internal files\r\n127.0.0.1 localhost\r\n", File.ReadAllText(hosts));
+
         byte[] marked = [0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("# Café\r\n")];
         File.WriteAllBytes(hosts, marked);
         HostsFile.Set(hosts, "pos.internal", "10.0.0.5");
