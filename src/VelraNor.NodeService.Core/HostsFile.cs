@@ -71,7 +71,7 @@ public static class HostsFile
     {
         var current = File.Exists(path) ? Encoding.Latin1.GetString(File.ReadAllBytes(path)) : "";
         var updated = With(current, name, address);
-        if (updated == current || current.Split('\n').Select(line => Address(line, name)).OfType<string>().Distinct()
+        if (current.Split('\n').Select(line => Address(line, name)).OfType<string>().Distinct()
             .SequenceEqual([address])) return false;
         Replace(path, updated);
         return true;
