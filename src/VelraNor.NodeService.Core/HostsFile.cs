@@ -70,10 +70,9 @@ public static class HostsFile
     public static bool Set(string path, string name, string address)
     {
         var current = File.Exists(path) ? Encoding.Latin1.GetString(File.ReadAllBytes(path)) : "";
-        var updated = With(current, name, address);
         if (current.Split('\n').Select(line => Address(line, name)).OfType<string>().Distinct()
             .SequenceEqual([address])) return false;
-        Replace(path, updated);
+        Replace(path, With(current, name, address));
         return true;
     }
 
